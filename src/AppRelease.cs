@@ -1,0 +1,7 @@
+using System;
+using System.IO.Compression;
+using System.Windows.Forms;
+/// <summary>
+/// A const is copied into callers at compile time, so dependents must be rebuilt after a change.
+/// </summary>
+internal static class AppRelease { public const string Version="1.5.2"; }
