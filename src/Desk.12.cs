@@ -146,5 +146,4 @@ internal partial class Desk : Form {
 	/// </summary>
 	void deskClosing(object sender, FormClosingEventArgs e) { if (!Save()) e.Cancel = true; else SaveSession(); }
 	static long TextLength(string s) { return s.Length; }
-	sealed class ToolChoice { public string Group, Title, Description; public Action Run; public bool NeedsBuild = true; }
 }

@@ -13,14 +13,6 @@ using System.Windows.Forms;
 
 partial class Desk : Form
 {
-        private sealed partial class be : IEnumerable<int>, IEnumerator<int>, IDisposable {
-            int IEnumerator<int>.Current { get { return xi; } }
-            void IEnumerator.Reset(){ throw new NotSupportedException(); }
-            void IDisposable.Dispose(){}
-            object IEnumerator.Current { get { return xi; } }
-            public be(int state){ xj=state; xk=Environment.CurrentManagedThreadId; }
-        }
-
         private sealed class SectionPick {
             public BuildSection chosen;
             public Desk owner;
@@ -358,17 +350,17 @@ partial class Desk : Form
             public Exception failure;
             public bool completed,cancelled;
         }
-        private sealed class ImportProgress { public Form f; public ImportJob job;
+        private sealed class ImportProgressWindow { public Form f; public ImportJob job;
             public void CloseClicked(object s,EventArgs e)=>f.Close();
         }
-        private sealed class ImportCancel { public Process process; public ImportProgress progress; public ImportJob job;
+        private sealed class ImportCancel { public Process process; public ImportProgressWindow progress; public ImportJob job;
             /// <summary>
             /// Only an unfinished job counts as cancelled. Kill errors are swallowed because the
             /// process can exit between the HasExited check and the Kill call.
             /// </summary>
             public void Closing(object s,FormClosingEventArgs e){if(!job.completed){job.cancelled=true;try{if(!process.HasExited){process.Kill();}}catch{}}}
         }
-        private sealed class ImportPoll { public System.Windows.Forms.Timer timer; public ImportCancel cancel; public ImportProgress progress; public ImportJob job;
+        private sealed class ImportPoll { public System.Windows.Forms.Timer timer; public ImportCancel cancel; public ImportProgressWindow progress; public ImportJob job;
             public void Tick(object s,EventArgs e){
                 if(!cancel.process.HasExited)return;
                 timer.Stop();

@@ -194,7 +194,7 @@ internal static class HytaleAssets {
         try {
             if (path == null) {
                 string f = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "hytale-assets-path.txt");
-                path = File.Exists(f) ? File.ReadAllText(f).Trim() : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Hytale", "install", "release", "package", "game", "latest", "Assets.zip");
+                path = File.Exists(f) ? File.ReadAllText(f).Trim() : HytaleAssetSetup.DefaultArchive;
             }
             if (!File.Exists(path)) throw new FileNotFoundException("Choose your Hytale Assets.zip to enable automatic Hytale matches and textures.");
             if (archive != null) archive.Dispose();
@@ -239,6 +239,23 @@ internal static class HytaleAssets {
             }
             Error = null; return true;
         } catch (Exception ex) { Error = ex.Message; if (archive != null) { archive.Dispose(); archive = null; } return false; }
+    }
+    /// <summary>
+    /// A file that is not the game's archive is refused with Error set, and the connected archive
+    /// stays as it was.
+    /// </summary>
+    public static bool ChoosePath(string path) {
+        if (!HytaleAssetSetup.IsGameArchive(path)) { Error = "That file is not the Hytale Assets.zip: it has no block definitions and textures."; return false; }
+        return Ensure(path);
+    }
+    /// <summary>Opens the folder of the connected archive, else of the default install; failures are ignored.</summary>
+    public static void OpenFolder() {
+        try { string dir = Path.GetDirectoryName(ArchivePath ?? HytaleAssetSetup.DefaultArchive); while (!Directory.Exists(dir) && Path.GetDirectoryName(dir) != null) dir = Path.GetDirectoryName(dir); Process.Start(new ProcessStartInfo(dir) { UseShellExecute = true }); } catch { }
+    }
+    /// <summary>The block texture PNGs of the connected archive (entry path under Common/), empty when none is connected.</summary>
+    internal static IEnumerable<ZipArchiveEntry> BlockTextureEntries() {
+        if (!Ensure()) return new ZipArchiveEntry[0];
+        return archive.Entries.Where(e => e.FullName.StartsWith("Common/BlockTextures/", StringComparison.Ordinal) && e.FullName.EndsWith(".png", StringComparison.OrdinalIgnoreCase)).ToArray();
     }
     private static Dictionary<string, HytaleMatch> matches = new Dictionary<string, HytaleMatch>();
     /// <summary>
@@ -899,6 +916,13 @@ internal static class HytaleAssets {
             foreach(string axis in new[]{"X","Y","Z"}) { if(Convert.ToDouble(Val(min,axis)??0)<-.001 || Convert.ToDouble(Val(max,axis)??0)>1.001) return false; }
         }
         return true;
+    }
+    /// <summary>
+    /// Whether candidate may stand in for a material in the export alone: another block than the
+    /// current one, exportable, and within a single cell.
+    /// </summary>
+    public static bool ExportableForMaterial(HytaleBlock current, HytaleBlock candidate) {
+        return candidate != null && (current == null || !string.Equals(current.Id, candidate.Id, StringComparison.OrdinalIgnoreCase)) && Exportable(candidate) && ExportSingleCell(candidate);
     }
     public static bool Exportable(HytaleBlock block) {
         if(block==null||block.StandInSource!=null||block.TreeTextureSource!=null)return false;if(raw.ContainsKey(block.Id))return true;if(!block.Id.StartsWith("*",StringComparison.Ordinal))return false;
