@@ -96,8 +96,8 @@ internal partial class Desk : Form {
     }
     void MarkMaterialCollected() {
         int id = SelectedId(); if (b == null || id < 0) return;
-        // Column 0 holds the material id and column 1 the required amount.
-        var row = materials.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => Convert.ToInt32(r.Cells[0].Value)==id);
+        // The row's Tag holds the material id and column 1 the required amount.
+        var row = materials.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => r.Tag is int && (int)r.Tag==id);
         if (row == null) return; int required = Convert.ToInt32(row.Cells[1].Value); int previous;
         // Math.Max keeps a larger collected count already recorded, so marking collected never
         // lowers inventory.
@@ -193,7 +193,7 @@ internal partial class Desk : Form {
   // continuation runs back on the UI context. The continuation is given CancellationToken.None so
   // it always runs and decides for itself whether the result is stale. A cancelled token, a bumped
   // generation, a different pending cell or a disposed view all drop the result.
-  Task.Factory.StartNew(() => ConnectedAnalyzer.Find(source,Y,index,scope,token),token).ContinueWith(t => {
+  Task.Factory.StartNew(() => ConnectedGroup.Find(source,index,scope,token),token).ContinueWith(t => {
    if(token.IsCancellationRequested || generation!=connectedGeneration || connectedPending!=index || view.IsDisposed) return;
    connectedPending=-1;
    // The failure text is kept so later hovers on the same cell report it instead of retrying.
@@ -264,7 +264,7 @@ internal partial class Desk : Form {
   f.ShowDialog(this); return changed;
   }
  }
- void ChooseNativeExportMaterial(Dictionary<int,HytaleBlock> choices, NativeExportPlan plan) {
+ bool ChooseNativeExportMaterial(Dictionary<int,HytaleBlock> choices, NativeExportPlan plan) {
   NativeExportMaterial[] review=NativeExportReview.Materials(plan,false);
   using (Form f=ToolDialog("Choose an export-only replacement",900,530)) {
   Panel top=new Panel { Dock=DockStyle.Top, Height=102, Padding=new Padding(12,8,12,0) };
@@ -279,7 +279,7 @@ internal partial class Desk : Form {
   var result=new ListBox { AccessibleName="Installed native single-cell blocks", Dock=DockStyle.Fill, HorizontalScrollbar=true, BackColor=StudioTheme.Card, ForeColor=StudioTheme.Text };
   // Candidates are filtered and sorted once. Each search keystroke only filters this array.
   var candidates=HytaleAssets.Blocks.Values.Where(v=>(v.Draw=="Cube"||v.Draw=="Model")&&HytaleAssets.TargetCategory(v)!="fluid"&&HytaleAssets.Exportable(v)&&HytaleAssets.ExportSingleCell(v)).OrderBy(v=>v.Name).ToArray();
-  Action refresh=()=>{string q=searchBox.Value;result.Items.Clear();foreach(HytaleBlock block in candidates.Where(v=>Fit(q,v,null,null,null))) result.Items.Add(block);};
+  Action refresh=()=>{string q=searchBox.Text;result.Items.Clear();foreach(HytaleBlock block in candidates.Where(v=>HytaleBlockPicker.Fits(q,v))) result.Items.Add(block);};
   searchBox.TextChanged+=(s,e)=>refresh();
   refresh();
   // Switching between groups and single states rebuilds the source list and selects its first
@@ -291,20 +291,22 @@ internal partial class Desk : Form {
   var selected=new Label { Dock=DockStyle.Bottom, Height=38, AutoEllipsis=true, Text="Select an installed native block to inspect its icon and ID." };
   var use=new StudioButton { Text="Use selected block", AutoSize=true, Enabled=false };
   // The preview gets its own Bitmap copy of the icon.
-  result.SelectedIndexChanged+=(s,e)=>{HytaleBlock selection=result.SelectedItem as HytaleBlock;use.Enabled=selection!=null;selected.Text=selection==null?"Select an installed native block to inspect its icon and ID.":selection.Name+"\n"+selection.Id;Image image=selection==null?null:Icon(selection,true);preview.Image=image==null?null:new Bitmap(image);};
+  result.SelectedIndexChanged+=(s,e)=>{HytaleBlock selection=result.SelectedItem as HytaleBlock;use.Enabled=selection!=null;selected.Text=selection==null?"Select an installed native block to inspect its icon and ID.":selection.Name+"\n"+selection.Id;Image image=selection==null?null:HytaleBlockPicker.Preview(selection);preview.Image=image==null?null:new Bitmap(image);};
   right.Controls.Add(selected); right.Controls.Add(preview);
   // Thick or identical shapes are refused. The export-only flag is raised only when the choice
   // differs from the stored one. The choice is stored by material key in the saved state and by id
   // in the caller's map.
-  use.Click+=(s,e)=>{NativeExportMaterial material=left.SelectedItem as NativeExportMaterial;HytaleBlock block=result.SelectedItem as HytaleBlock;if(material==null||block==null)return;if(!HytaleAssets.ExportableForMaterial(material.Block,block)){MessageBox.Show("That block would be the same or another thick solid shape. Choose a thin trim, panel, or partial-family replacement instead.","Citadel Desk",MessageBoxButtons.OK,MessageBoxIcon.Information);return;}HytaleBlock chosen;state.NativeExportChoices.TryGetValue(material.Key,out chosen);if(!ReferenceEquals(chosen,block))state.ExportOnlyMaterials=true;state.NativeExportChoices[material.Key]=block;choices[material.Id]=block;SaveExportChoices();f.DialogResult=DialogResult.OK;f.Close();};
+  use.Click+=(s,e)=>{NativeExportMaterial material=left.SelectedItem as NativeExportMaterial;HytaleBlock block=result.SelectedItem as HytaleBlock;if(material==null||block==null)return;if(!HytaleAssets.ExportableForMaterial(material.Block,block)){MessageBox.Show("That block would be the same or another thick solid shape. Choose a thin trim, panel, or partial-family replacement instead.","Citadel Desk",MessageBoxButtons.OK,MessageBoxIcon.Information);return;}HytaleBlock chosen;state.NativeExportChoices.TryGetValue(material.Key,out chosen);if(!ReferenceEquals(chosen,block))state.ExportOnlyMaterials=true;state.NativeExportChoices[material.Key]=block;foreach(int id in material.Ids)choices[id]=block;Save();f.DialogResult=DialogResult.OK;f.Close();};
   StudioButton reset=new StudioButton{Text="Reset this material",AutoSize=true};
   // The dialog returns OK only when an existing choice was removed. Otherwise it returns Cancel.
-  reset.Click+=(s,e)=>{NativeExportMaterial material=left.SelectedItem as NativeExportMaterial;if(material!=null&&state.NativeExportChoices.Remove(material.Key)){SaveExportChoices();ClearNativeExportChoices();f.DialogResult = DialogResult.OK; f.Close();}else{f.DialogResult = DialogResult.Cancel; f.Close();}};
+  reset.Click+=(s,e)=>{NativeExportMaterial material=left.SelectedItem as NativeExportMaterial;if(material!=null&&state.NativeExportChoices.Remove(material.Key)){foreach(int id in material.Ids)choices.Remove(id);ClearNativeExportChoices();f.DialogResult = DialogResult.OK; f.Close();}else{f.DialogResult = DialogResult.Cancel; f.Close();}};
   buttons.Controls.Add(use); buttons.Controls.Add(reset); buttons.Controls.Add(new StudioButton { Text="Cancel", AutoSize=true, DialogResult=DialogResult.Cancel });
   // Docked controls are laid out in z-order. Bringing the fill panel to the front makes it take
   // only the space the edge panels leave.
   f.Controls.Add(right); f.Controls.Add(left); f.Controls.Add(top); f.Controls.Add(buttons); right.BringToFront();
-  f.ShowDialog(this);
+  return f.ShowDialog(this)==DialogResult.OK;
   }
  }
+ /// <summary>With no export-only choice left, the saved state no longer holds export-only materials.</summary>
+ void ClearNativeExportChoices(){if(state.NativeExportChoices.Count==0)state.ExportOnlyMaterials=false;Save();}
 }

@@ -41,18 +41,16 @@ internal partial class Desk : Form {
 				// available for a modded ZIP; and the chosen replacements cover exactly the
 				// texture-substitution palette indices, with none missing and none extra. With no
 				// blocked sources and no choices, the last check passes.
-				export.Enabled = acknowledge.Checked && (substitutes.Checked || plan.Status != NativeExportStatus.ReadyWithWarnings) && (plan.Status == NativeExportStatus.ReadyExact || plan.Status == NativeExportStatus.ReadyWithWarnings) && !(packageZip.Checked && plan.Modded && !HytaleAssets.Available) && new HashSet<int>(renderedTextureChoices.Keys).SetEquals(plan.BlockedSources.Where(vc => vc.Code == NativeExportCode.TextureRequiresSubstitution).Select(vc => vc.PaletteIndex));
+				export.Enabled = acknowledge.Checked && (substitutes.Checked || plan.Status != NativeExportStatus.ReadyWithWarnings) && (plan.Status == NativeExportStatus.ReadyExact || plan.Status == NativeExportStatus.ReadyWithWarnings) && new HashSet<int>(renderedTextureChoices.Keys).SetEquals(plan.BlockedSources.Where(vc => vc.Code == NativeExportCode.TextureRequiresSubstitution).Select(vc => vc.PaletteIndex));
 			};
 			substitutes.CheckedChanged += delegate { refresh(); };
 			var replaceSubstitutions = new StudioButton { Text = "Choose export replacement…", AutoSize = true };
 			replaceSubstitutions.Click += delegate
 			{
-				if (!ChooseBlocks(new HashSet<int>(plan.BlockedSources.Where(vc => vc.Code == NativeExportCode.TextureRequiresSubstitution).Select(vc => vc.PaletteIndex)))) return;
-				// Chosen replacements are written into the palette and saved, and then the plan is
-				// rebuilt so the review and the export rules use them.
-				foreach (var change in renderedTextureChoices) b.Palette[change.Key] = change.Value.Id;
-				Save();
-				plan = NativePrefabExport.Prepare(b, hytaleMatches, substitutes.Checked, null);
+				if (!ChooseNativeExportMaterial(renderedTextureChoices, plan)) return;
+				// The plan is rebuilt with the export-only choices so the review and the export
+				// rules use them; the build's own palette stays as it is.
+				plan = NativePrefabExport.Prepare(b, hytaleMatches, substitutes.Checked, renderedTextureChoices);
 				if (review != null) review.Text = NativeExportReview.Text(plan);
 				refresh();
 			};
@@ -60,16 +58,11 @@ internal partial class Desk : Form {
 			acknowledge.CheckedChanged += delegate { refresh(); };
 			export.Click += delegate
 			{
-				string modded = packageZip.Checked && plan.Modded ? HytaleAssets.CachedPath(plan.RequiredModPack ?? "unknown", plan.MinimumCompatibleGameVersion) : null;
-				var nativePack = modded != null ? HytaleNativePack.Load(modded) : null;
-				// Every block ID is checked against the required mod pack when one was loaded,
-				// otherwise against the base game blocks. The first missing ID stops the export.
-				string missing = plan.Prefabs.SelectMany(x => x.Materials).Select(x => x.BlockId).Where(id => nativePack != null ? !nativePack.BlocksById.ContainsKey(id) : !HytaleAssets.Blocks.ContainsKey(id)).Distinct().FirstOrDefault();
-				// The pack is only needed for the ID lookup, so it is released before any dialog
-				// opens.
-				if (nativePack != null) nativePack.Dispose();
+				// Every block ID is checked against the base game blocks. The first missing ID
+				// stops the export.
+				string missing = plan.Palette.Where(x => x != null && !x.Fluid).Select(x => x.Name).Where(id => !HytaleAssets.Blocks.ContainsKey(id)).Distinct().FirstOrDefault();
 				if (missing != null) { MessageBox.Show(f, packageZip.Checked ? "Cannot create a reliably node-matching modded pack: " + missing + " is unavailable in the required pack. Switch to the original game." : "Cannot verify native IDs and textures for " + missing + ". Use its ID-only native prefab or pair the raw file with that mod pack."); return; }
-				using (var dialog = new SaveFileDialog { Title = "Save native Hytale prefab", Filter = packageZip.Checked ? "Hytale asset pack|*.zip|JSON prefab|*.json|All files|*.*" : "JSON prefab|*.json|All files|*.*", FileName = SafeName(Path.GetFileNameWithoutExtension(b.Name) + "_native_prefab") + (packageZip.Checked ? ".zip" : ".json"), InitialDirectory = Directory.Exists(saveDir) ? saveDir : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) }) {
+				using (var dialog = new SaveFileDialog { Title = "Save native Hytale prefab", Filter = packageZip.Checked ? "Hytale asset pack|*.zip|JSON prefab|*.prefab.json|All files|*.*" : "JSON prefab|*.prefab.json|All files|*.*", FileName = NativePrefabExport.SafeName(Path.GetFileNameWithoutExtension(b.Name) + "_native_prefab") + (packageZip.Checked ? ".zip" : ".prefab.json"), InitialDirectory = Directory.Exists(saveDir) ? saveDir : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) }) {
 					if (dialog.ShowDialog(f) != DialogResult.OK) return;
 					try {
 						string target = dialog.FileName;
@@ -77,10 +70,10 @@ internal partial class Desk : Form {
 						// JSON filter was picked.
 						if (packageZip.Checked && !target.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)) target = Path.ChangeExtension(target, ".zip");
 						if (packageZip.Checked) {
-							File.WriteAllBytes(target, HytaleAssetPackExport.CreateZip(plan));
-							MessageBox.Show(f, modded == null ? "Created an original-game asset pack. Install that ZIP in the game's Mods folder and select Load Prefab in Build Tools." : "Created an asset pack that adds the required mod-pack dependency. Place the ZIP in the game's Mods folder and select Load Prefab in Build Tools.", "Experimental prefab pack saved");
+							NativePrefabExport.WriteAssetPack(target, plan, acknowledge.Checked, includeAir.Checked);
+							MessageBox.Show(f, "Created an original-game asset pack. Install that ZIP in the game's Mods folder and select Load Prefab in Build Tools.", "Experimental prefab pack saved");
 						} else {
-							File.WriteAllText(target, HytalePrefabExport.ToJson(plan, new JavaScriptSerializer()));
+							NativePrefabExport.Write(target, plan, acknowledge.Checked, includeAir.Checked);
 							MessageBox.Show(f, "Saved an experimental native prefab. Pair it with the required mod pack and test this separately.", "Experimental prefab saved");
 						}
 					} catch (Exception ex) { MessageBox.Show(f, "Unable to save prefab: " + ex.Message); }

@@ -19,7 +19,7 @@ partial class Desk : Form
   // Per-palette counts are folded into each group's representative id. For example, groups {0,0,2}
   // and section {3,4,5} give counts {7,0,5}. Whole scope uses totals, or cached section totals
   // when a section is active; otherwise only layer Y is counted.
-  int[] section=whole.Checked?(ActiveSection==null?totals:sectionTotals??(sectionTotals=ScopeCounts())):ScopeCounts(Y),counts=new int[section.Length];for(int i=0;i<section.Length;i++)counts[groups[i]]+=section[i];
+  int[] section=whole.Checked?(ActiveSection==null?totals:sectionTotals??(sectionTotals=ScopeCounts(null))):ScopeCounts(Y),counts=new int[section.Length];for(int i=0;i<section.Length;i++)counts[groups[i]]+=section[i];
   materials.Rows.Clear();
   // Only group representatives (groups[i]==i) are listed, largest count first.
   foreach(int i in Enumerable.Range(0,counts.Length).Where(i=>groups[i]==i).OrderByDescending(i=>counts[i]))
@@ -242,7 +242,7 @@ partial class Desk : Form
    try{Testing=true;using(Desk d=new Desk())d.Smoke(args[1],args[2]);}
    catch(Exception e){File.WriteAllText(Path.Combine(args[2],"error.txt"),e.ToString());Environment.ExitCode=1;}
   }
-  else{Desk d=new Desk();d.Shown+=delegate{d.BeginInvoke(new Action(delegate{MakeNativeForm(d);d.LoadHytaleMaterials(false);d.TryStartupSchematic();}));};Application.Run(d);}
+  else{Desk d=new Desk();d.Shown+=delegate{d.BeginInvoke(new Action(delegate{d.LoadHytaleMaterials(false);d.RestoreStartup(args.Length>0?args[0]:null);}));};Application.Run(d);}
  }
  void RefreshColors()
  {

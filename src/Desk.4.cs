@@ -167,6 +167,14 @@ partial class Desk : Form {
   // Early returns happen before the smoothing mode changes, so only this path restores it.
   g.SmoothingMode=old;
  }
+ /// <summary>
+ /// Warms the Hytale catalogue and, with a build open, rematches it; prompt asks once for the game's
+ /// textures on first use.
+ /// </summary>
+ void LoadHytaleMaterials(bool prompt){
+  HytaleAssets.Ensure();if(prompt)PromptFirstAssets();
+  if(b!=null){LoadHytaleMaterials();RefreshColors();RefreshMaterials();}
+ }
  void LoadHytaleMaterials(){
   hytaleMatches=new HytaleMatch[b.Palette.Length];
   hytaleVisuals=new HytaleVisual[b.Palette.Length];
@@ -252,26 +260,26 @@ partial class Desk : Form {
     b.Palette[id].Split('[')[0].Replace("minecraft:","").Replace('_',' '):
     ((b.TreeTargets.ContainsKey(id)&&!hytaleMatches[id].UserChosen)?"Tree · ":"")+hytaleMatches[id].Block.Name;
  }
- void ChooseHytaleBlock(int requestedId=-1){
-  if(b==null)return;
+ bool ChooseHytaleBlock(int requestedId=-1,IWin32Window owner=null){
+  if(b==null)return false;
   // If assets are not available, a successful connect reloads materials before the picker opens.
-  if(!HytaleAssets.Ensure()){if(!ConnectHytaleAssets())return;LoadHytaleMaterials();RefreshColors();RefreshMaterials();}
+  if(!HytaleAssets.Ensure()){if(!ConnectHytaleAssets())return false;LoadHytaleMaterials();RefreshColors();RefreshMaterials();}
   int id=requestedId>=0?requestedId:SelectedId();
-  if(id<0){MessageBox.Show(this,"Select a material in the list first.");return;}
+  if(id<0){MessageBox.Show(owner??this,"Select a material in the list first.");return false;}
   var autoTree=TreeAutomaticMatch(id);
   using(var picker=new HytaleBlockPicker(b.Palette[id],hytaleMatches[id]?.Block,
         autoTree==null?HytaleAssets.Match(b.Palette[id]).Block:autoTree.Block,saveDir,autoTree)){
-   var dialogResult=picker.ShowDialog(this);
+   var dialogResult=picker.ShowDialog(owner??this);
    string key=MaterialMappingKey(id);
    // Yes only starts a preview and saves nothing; Retry removes the mapping, OK stores it, and any
    // other result returns without reloading or saving.
    if(dialogResult==DialogResult.Yes&&picker.Chosen!=null){
     BeginReplacementPreview(new Dictionary<string,string>{{key,picker.Chosen.Id}},"Replacement preview");
-    return;
+    return false;
    }else if(dialogResult==DialogResult.Retry)state.HytaleMappings.Remove(key);
    else if(dialogResult==DialogResult.OK&&picker.Chosen!=null)
-    state.HytaleMappings[key]=picker.Chosen.Id;else return;
-   LoadHytaleMaterials();Save();RefreshColors();RefreshMaterials();view.Invalidate();}
+    state.HytaleMappings[key]=picker.Chosen.Id;else return false;
+   LoadHytaleMaterials();Save();RefreshColors();RefreshMaterials();view.Invalidate();return true;}
  }
  void InitializeHover(){
   // These heights must stay equal to the tip heights used in ShowBlockTip.

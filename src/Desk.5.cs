@@ -12,10 +12,10 @@ internal partial class Desk : Form
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 60));
             Label status = new Label { Dock = DockStyle.Fill, Font = new Font(Font, FontStyle.Bold) };
-            // The closure reads the captured connected variable, so a successful pick updates the
-            // status text.
-            Action refresh = delegate { status.Text = connected ? "✓ Hytale textures connected" : "Hytale textures are not connected"; };
             TextBox location = new TextBox { Dock = DockStyle.Fill, ReadOnly = true, TabStop = false, Multiline = true, BackColor = StudioTheme.Card, ForeColor = ForeColor, BorderStyle = BorderStyle.None };
+            // The closure reads the captured connected variable, so a successful pick updates the
+            // status text. The location shows the connected archive, or why the last choice failed.
+            Action refresh = delegate { status.Text = connected ? "✓ Hytale textures connected" : "Hytale textures are not connected"; location.Text = connected && HytaleAssets.Error == null ? HytaleAssets.ArchivePath : HytaleAssets.Error ?? ""; };
             Label help = new Label
             {
                 Dock = DockStyle.Fill,
@@ -40,7 +40,7 @@ internal partial class Desk : Form
             choose.Click += delegate
             {
                 using (OpenFileDialog picker = new OpenFileDialog { Title = "Choose the Hytale Assets.zip", Filter = "Hytale assets (Assets.zip)|Assets.zip|ZIP archives (*.zip)|*.zip" })
-                    if (picker.ShowDialog(dialog) == DialogResult.OK && HytaleAssets.ChoosePath(picker.FileName)) { connected = true; refresh(); }
+                    if (picker.ShowDialog(dialog) == DialogResult.OK) { if (HytaleAssets.ChoosePath(picker.FileName)) connected = true; refresh(); }
             };
             open.Click += delegate { HytaleAssets.OpenFolder(); };
             layout.Controls.Add(status, 0, 0);
@@ -245,7 +245,7 @@ internal partial class Desk : Form
         // nothing is yielded.
         int y0 = layerOnly == null ? section.Y0 : Math.Max(section.Y0, layerOnly.Value), y1 = layerOnly == null ? section.Y1 : Math.Min(section.Y1, layerOnly.Value);
         for (int y = y0; y <= y1; y++) for (int z = section.Z0; z <= section.Z1; z++) for (int x = section.X0; x <= section.X1; x++)
-        { int i = b.At(x, y, z); if (b.Solid(i)) yield return i; }
+        { int id = b.At(x, y, z); if (b.Solid(id)) yield return x + z * b.W + y * b.W * b.L; }
     }
 
     /// <summary>

@@ -83,7 +83,7 @@ partial class Desk : Form
                 Rectangle rect = new Rectangle(e.Bounds.Left + 1, e.Bounds.Top + 1, e.Bounds.Width - 2, e.Bounds.Height - 2);
                 using (SolidBrush fill = new SolidBrush(selected ? Color.FromArgb(30, 114, 221, 192) : StudioTheme.Card)) g.FillRectangle(fill, rect);
                 StudioTheme.DrawSurface(g, new Rectangle(rect.X + 12, rect.Y + 11, 46, 46), 1f, StudioTheme.SurfaceGreen);
-                if (item.Image != null) g.DrawImage(item.Image, rect.X + 12, rect.Y + 11, 46, 46); else map.DrawBlock(g, new Rectangle(rect.X + 12, rect.Y + 11, 46, 46), item.Id, false, 1f);
+                if (item.Image != null) g.DrawImage(item.Image, rect.X + 12, rect.Y + 11, 46, 46); else DrawPlanBlock(g, new Rectangle(rect.X + 12, rect.Y + 11, 46, 46), item.Id, 1f);
                 g.FillRectangle(new SolidBrush(item.Confidence.Color), rect.X + 72, rect.Y + 13, 72, 18);
                 g.DrawString(item.Confidence.Label.ToUpperInvariant(), StudioTheme.Font(7.5f, FontStyle.Bold), Brushes.Black, rect.X + 80, rect.Y + 16);
                 g.DrawString(item.Name, StudioTheme.Font(9.5f, FontStyle.Bold), Brushes.White, rect.X + 152, rect.Y + 11);
@@ -101,7 +101,7 @@ partial class Desk : Form
             {
                 MaterialReviewItem item = list.SelectedItem as MaterialReviewItem;
                 // Repopulates only when the search dialog reports a change.
-                if (item != null && ShowMaterialSearch(dialog, item.Id)) populate();
+                if (item != null && ChooseHytaleBlock(item.Id, dialog)) populate();
             };
             // Added first so it docks last and fills what the bottom and top bars leave.
             dialog.Controls.Add(new StudioListHost(list));
@@ -128,12 +128,12 @@ partial class Desk : Form
         updateNotice.Click += delegate { ShowUpdates(); };
         Shown += delegate
         {
-            // Waits 5 s after the form appears. The timer is disposed on its first tick or when
-            // the form closes, whichever comes first.
-            System.Windows.Forms.Timer delay = new System.Windows.Forms.Timer { Interval = 5000 };
-            delay.Tick += delegate { delay.Stop(); delay.Dispose(); CheckUpdates(false); };
-            FormClosed += delegate { delay.Stop(); delay.Dispose(); };
-            delay.Start();
+            // Waits 5 s after the form appears, then checks only when the preference allows it; the
+            // timer is disposed when the form closes.
+            StartupCheck check = new StartupCheck { delay = new System.Windows.Forms.Timer { Interval = 5000 }, owner = this };
+            check.delay.Tick += check.Tick;
+            FormClosed += check.Closed;
+            check.delay.Start();
         };
     }
 
@@ -214,6 +214,9 @@ partial class Desk : Form
         });
     }
 
+    /// <summary>The download address of the release, as UpdateDialog opens it; null without a release.</summary>
+    private static string SourceDownloadAddress(ReleaseInfo release) { return release == null ? null : ReleaseCheck.Https(release.downloadUrl).AbsoluteUri; }
+
     private void ShowUpdates()
     {
         // Loads settings only when nothing has been loaded yet, so an earlier error message is
@@ -230,7 +233,7 @@ partial class Desk : Form
             // \r\n, and this avoids producing \r\r\n.
             TextBox notes = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, BackColor = StudioTheme.Card, ForeColor = StudioTheme.Text, Text = availableRelease == null ? "Updates keep your saved progress.\r\n\r\nWhen a new version is available, download its ZIP, close Citadel Desk, and replace the app files in your existing folder. Keep your data folder." : availableRelease.releaseNotes.Replace("\r\n", "\n").Replace("\n", "\r\n") };
             StudioToggle automatic = new StudioToggle { Text = "Check when the app starts", Dock = DockStyle.Bottom, Height = 40, Checked = updatePreferences.CheckOnStartup };
-            automatic.CheckedChanged += delegate { updatePreferences.checkOnStartup = automatic.Checked; SaveUpdatePreferences(); };
+            automatic.CheckedChanged += delegate { updatePreferences.CheckOnStartup = automatic.Checked; SaveUpdatePreferences(); };
             Label adminHelp = new Label { Dock = DockStyle.Bottom, Height = 47, ForeColor = StudioTheme.Muted, Text = "Checking contacts the publisher’s update address. Your builds and progress are not sent. Downloads open in your browser." };
             // Docked controls added later are laid out first. automatic ends up at the very
             // bottom, adminHelp above it, title above state, and notes fills the rest.

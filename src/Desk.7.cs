@@ -237,7 +237,7 @@ partial class Desk : Form {
         return new StudioDialog { Text = title, ClientSize = new Size(width, height), StartPosition = FormStartPosition.CenterParent,
             BackColor = StudioTheme.Background, ForeColor = StudioTheme.Text, Font = this.Font, Icon = this.Icon, MinimumSize = new Size(width, height) };
     }
-    int ChooseToolItem(string title, string[] items) {
+    int ChooseToolItem(string title, params string[] items) {
         using (Form form = ToolDialog(title, 640, 460)) {
             StudioListBox list = new StudioListBox { Dock = DockStyle.Fill, BackColor = StudioTheme.Card, ForeColor = StudioTheme.Text, BorderStyle = BorderStyle.None }; list.Items.AddRange(items);
             if (items.Length > 0) list.SelectedIndex = 0;
@@ -274,11 +274,9 @@ partial class Desk : Form {
         if (toolBusy) return;
         Build source = b; BuildSection pattern = ActiveSection; toolBusy = true;
         status.Text = "Finding exact 3D copies of " + pattern.Name + "…";
-        Task.Factory.StartNew(() => pattern.FindInOtherRegions(source)).ContinueWith(task => BeginInvoke((Action)delegate {
-            // The result is dropped if the build was closed or switched during the search.
-            if (state == null || b != source) { toolBusy = false; return; }
-            ApplyToolSelection(task.Result, "activeSection");
-        }));
+        // The search clears toolBusy and reports a failure itself.
+        var find = new VolumeSelection { source = source, pattern = pattern, owner = this };
+        Task.Factory.StartNew<HashSet<int>>(find.Find).ContinueWith(find.Completed);
     }
     void StartTool(string name) {
         if (b == null) return; toolMode = name; toolAnchor = null; mode.SelectedIndex = 0; measuring = false; selectingSection = false;
@@ -304,22 +302,10 @@ partial class Desk : Form {
         // background task runs.
         int sectionY = Y; string operation = toolMode; Point? anchor = toolAnchor;
         toolMode = ""; toolAnchor = null; view.Cursor = Cursors.Default; toolBusy = true; status.Text = "Finding blocks…";
-        Task.Factory.StartNew(() => {
-            if (operation == "pattern") {
-                // The widths include both corners. For example, corners (2,7) and (5,3) give minX
-                // 2, minZ 3, dx 4 and dz 5.
-                int minX = Math.Min(anchor.Value.X, p.X), minZ = Math.Min(anchor.Value.Y, p.Y), dx = Math.Max(1, Math.Abs(p.X - anchor.Value.X) + 1), dz = Math.Max(1, Math.Abs(p.Y - anchor.Value.Y) + 1);
-                return source.MatchingPatterns(sectionY, minX, minZ, dx, dz, section);
-            }
-            // This decodes each index back into x = i % W, layer = i / (W*L) and z = i / W % L to
-            // test membership in the section.
-            IEnumerable<int> scope = Enumerable.Range(0, source.W * source.L * source.H).Where(i => InSection(i % source.W, i / (source.W * source.L), i / source.W % source.L));
-            return new HashSet<int>(source.ConnectedSelection(index, scope));
-        }).ContinueWith(task => BeginInvoke((Action)delegate {
-            // The result is dropped if the build was closed or switched during the search.
-            if (state == null || b != source) { toolBusy = false; return; }
-            ApplyToolSelection(task.Result, operation);
-        }));
+        // Connected selection stays on this layer unless the tool is "connected3d"; a pattern is
+        // matched on every layer of the section.
+        var find = new ClickSelection { index = index, y = sectionY, p = p, source = source, scope = section, anchor = anchor, operation = operation, owner = this };
+        Task.Factory.StartNew<HashSet<int>>(find.Find).ContinueWith(find.Completed);
         return true;
     }
     void SetToolSelection(HashSet<int> selection) {
@@ -356,28 +342,15 @@ partial class Desk : Form {
         if (b == null) return;
         using (Form form = ToolDialog("Current layer · placement checklist", 700, 520)) {
             var list = new System.Windows.Forms.ListView { Dock = DockStyle.Fill, View = System.Windows.Forms.View.Details, FullRowSelect = true, BackColor = StudioTheme.Card, ForeColor = StudioTheme.Text }; list.Columns.Add("Material", 350); list.Columns.Add("Remaining", 100); list.Columns.Add("Placed", 100);
-            // The material column takes the width left over from the other columns, never less
-            // than 220.
-            list.BorderStyle = BorderStyle.None; list.Resize += (s, e) => { list.Columns[0].Width = Math.Max(220, list.ClientSize.Width - 196); }; list.OwnerDraw = true;
+            var summary = new LayerSummary { dialog = new LayerDialog { form = form }, list = list, owner = this }; summary.refresh = summary.Populate;
+            list.BorderStyle = BorderStyle.None; list.Resize += summary.ResizeColumns; list.OwnerDraw = true;
             list.DrawColumnHeader += (s, e) => { using (SolidBrush back = new SolidBrush(StudioTheme.Card)) e.Graphics.FillRectangle(back, e.Bounds); TextRenderer.DrawText(e.Graphics, e.Header.Text, Font, e.Bounds, StudioTheme.Muted, TextFormatFlags.VerticalCenter); };
             list.DrawSubItem += (s, e) => { using (SolidBrush back = new SolidBrush(e.Item.Selected ? Color.FromArgb(32, 60, 66) : StudioTheme.Card)) e.Graphics.FillRectangle(back, e.Bounds); TextRenderer.DrawText(e.Graphics, e.SubItem.Text, Font, e.Bounds, StudioTheme.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter); };
-            Action refresh = () => {
-                list.Items.Clear(); int[] total = new int[b.Palette.Count], done = new int[b.Palette.Count];
-                // Only cells with a non-negative id and a block shape are counted.
-                for (int i = Y * b.W * b.L, end = (Y + 1) * b.W * b.L; i < end; i++) { int id = b.Blocks[i]; if (id >= 0 && blockShapes[id] != null) { total[id]++; if (checkedBlocks.Contains(i)) done[id]++; } }
-                // Rows are ordered by most remaining, then by name.
-                foreach (int id in Enumerable.Range(0, b.Palette.Count).OrderByDescending(id => total[id] - done[id]).ThenBy(id => ShortKey(b.Palette[id]))) if (total[id] > 0) {
-                    var item = list.Items.Add(ShortKey(b.Palette[id])); item.SubItems.Add((total[id] - done[id]).ToString()); item.SubItems.Add(done[id] + " / " + total[id]);
-                }
-            };
             FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 54 };
-            Add(actions, "Select remaining", () => { var rows = list.SelectedItems.Cast<ListViewItem>().Select(i => i.Text).ToArray(); toolSelection = new HashSet<int>(Enumerable.Range(Y * b.W * b.L, b.W * b.L).Where(i => rows.Contains(ShortKey(b.Palette[b.Blocks[i]])) && blockShapes[b.Blocks[i]] != null && !checkedBlocks.Contains(i))); view.Invalidate(); });
-            Add(actions, "Mark material placed", () => {
-                string[] rows = list.SelectedItems.Cast<ListViewItem>().Select(i => i.Text).ToArray(); var indexes = Enumerable.Range(Y*b.W*b.L,b.W*b.L).Where(i => blockShapes[b.Blocks[i]] != null && !checkedBlocks.Contains(i) && rows.Contains(ShortKey(b.Palette[b.Blocks[i]])));
-                foreach(var i in indexes) checkedBlocks.Add(i); Save(); RefreshAll(); refresh();
-            });
+            Add(actions, "Select remaining", summary.SelectRemaining);
+            Add(actions, "Mark material placed", summary.CheckAll);
             form.Controls.Add(list); form.Controls.Add(actions);
-            refresh();
+            summary.Populate();
             form.ShowDialog(this);
         }
     }
@@ -390,14 +363,14 @@ partial class Desk : Form {
     void Bookmarks() {
         using (Form form = ToolDialog("Markers and viewpoints", 640, 460)) {
             StudioListBox list = new StudioListBox { Dock = DockStyle.Fill, BackColor = StudioTheme.Card, ForeColor = StudioTheme.Text };
-            Action refresh = () => { list.Items.Clear(); foreach (BuildBookmark m in state.Bookmarks) list.Items.Add((m.Camera == null ? "Marker" : "View") + " · " + m.Name + " · layer " + (m.Y + 1)); };
+            var bookmarks = new BookmarkList { dialog = new BookmarkDialog { f = form }, list = list, owner = this }; bookmarks.refresh = bookmarks.Populate;
             var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 55 };
-            // A saved camera is used only in 3D. Otherwise the marker's cell is focused.
-            Add(actions, "Go to", () => { if (list.SelectedIndex >= 0) { BuildBookmark m = state.Bookmarks[list.SelectedIndex]; if (m.Camera != null && mode.SelectedIndex > 0) fly.Camera = m.Camera; else FocusCell(m.X, m.Y, m.Z); form.Close(); } });
-            Add(actions, "Rename", () => { if (list.SelectedIndex >= 0) { var m = state.Bookmarks[list.SelectedIndex]; string name = Prompt("Rename", m.Name); if (!string.IsNullOrWhiteSpace(name)) { m.Name = name.Trim(); Save(); refresh(); } } });
-            Add(actions, "Remove", () => { if (list.SelectedIndex >= 0) { state.Bookmarks.RemoveAt(list.SelectedIndex); Save(); refresh(); } });
+            // A saved viewpoint opens in 3D with its camera; a marker focuses its cell.
+            Add(actions, "Go to", bookmarks.Open);
+            Add(actions, "Rename", bookmarks.Rename);
+            Add(actions, "Remove", bookmarks.Delete);
             form.Controls.Add(new StudioListHost(list)); form.Controls.Add(actions);
-            refresh();
+            bookmarks.Populate();
             form.ShowDialog(this);
         }
     }

@@ -216,17 +216,9 @@ partial class Desk : Form
         // worker reads a fixed copy. The token lets a later request discard the result of an
         // earlier one.
         if(minimap==null)return;minimap.Visible=showMinimap&&b!=null&&mode.SelectedIndex>0;if(!minimap.Visible)return;minimap.BringToFront();if(minimapBuild==b)return;minimapBuild=b;var source=b;var palette=(Color[])colors.Clone();int token=++minimapRequest;
-        Task.Factory.StartNew(delegate{int[] layerCount=new int[source.Palette.Length];for(int i=0;i<source.Data.Length;i++)layerCount[source.Data[i]]++;int[] seen=new int[160*160],count=new int[160*160],top=new int[160*160];int mark=0;const int size=160;Bitmap image=new Bitmap(size,size,PixelFormat.Format32bppArgb);Color[] pixels=new Color[size*size];
-            // Each column is scanned from y = 0 upward, and the first qualifying type becomes its
-            // pixel colour. Incrementing mark per column stands in for clearing seen, count and
-            // top. Types with fewer than 50 blocks in the whole build are left out. A cell covers
-            // pixels x*160/W up to (x+1)*160/W, so with W = 40 each cell fills 4 pixels.
-            for(int x=0;x<source.W;x++){int tx0=x*size/source.W,tx1=(x+1)*size/source.W;for(int z=0;z<source.L;z++){int tz0=z*size/source.L,tz1=(z+1)*size/source.L;mark++;for(int y=0;y<source.H;y++){int type=source.Data[(y*source.L+z)*source.W+x];if(!source.Solid(type)||layerCount[type]<50)continue;for(int yy=tz0;yy<tz1;yy++)for(int xx=tx0;xx<tx1;xx++){int minimapPixel=yy*size+xx;if(seen[minimapPixel]!=mark){seen[minimapPixel]=mark;count[minimapPixel]=0;top[minimapPixel]=0;}if(++count[minimapPixel]==1)top[minimapPixel]=type;}}
-            for(int yy=tz0;yy<tz1;yy++)for(int xx=tx0;xx<tx1;xx++)pixels[yy*size+xx]=seen[yy*size+xx]==mark?palette[top[yy*size+xx]]:Color.FromArgb(34,StudioTheme.Background.R,StudioTheme.Background.G,StudioTheme.Background.B);}}
-            // Each colour is packed as one ARGB int to match Format32bppArgb, then the whole
-            // 160x160 block is copied in at once.
-            var bits=image.LockBits(new Rectangle(0,0,size,size),ImageLockMode.WriteOnly,PixelFormat.Format32bppArgb);System.Runtime.InteropServices.Marshal.Copy(pixels.Select(c=>unchecked((int)(((uint)c.A<<24)|((uint)c.R<<16)|((uint)c.G<<8)|c.B))).ToArray(),0,bits.Scan0,size*size);image.UnlockBits(bits);return image;
-        }).ContinueWith(done=>{try{if(token!=minimapRequest||minimapBuild!=source||minimap==null||done.IsCanceled||done.IsFaulted)return;if(minimapImage!=null)minimapImage.Dispose();minimapImage=done.Result;minimap.Invalidate();}catch{}});
+        // The top visible block of each column, at the 160x146 size that drawing and clicks use.
+        var render=new MinimapRender{source=source,palette=palette,token=token,owner=this};
+        Task.Factory.StartNew<Bitmap>(render.Render).ContinueWith(render.Completed);
     }
     void DrawMinimap(Graphics g,Size size)
     {
@@ -262,7 +254,7 @@ partial class Desk : Form
         // The slider is 0-based Y while layer is 1-based.
         verticalLayer.Changed = v => { if (b != null) layer.Value = v + 1; };
         right.Controls.Add(verticalLayer);
-        right.Resize += (s,e) => { verticalLayer.Bounds=new Rectangle(30,130,20,Math.Max(80,right.Height-208)); quickView.SetBounds(8,36+verticalLayer.Bottom+10,64,28); right.Invalidate(); };
+        right.Resize += new RightPanelLayout { right=right, down=down, owner=this }.RightResized;
         Hint(canvasLayer,"Current layer number. Layer 1 is Y=0 in the imported build. Click to jump to another layer.");
         // The typed layer is clamped to the layer control's range, and input that is not a number
         // is ignored.

@@ -77,8 +77,7 @@ internal partial class Desk : Form
         int oldOptionsIndex = oldOptionsParent.Controls.GetChildIndex(whole);
         Rectangle oldOptionsBounds = whole.Bounds;
         Padding oldOptionsMargin = whole.Margin;
-        bool treeReload = false;
-        EventHandler treeReloaded = null;
+        var treeOptions = new TreeOptionsState { owner = this };
         using (var f = ToolDialog("Materials", 680, 670))
         {
             var borderedTop = side.Controls.Cast<Control>().FirstOrDefault(c => c.Dock == DockStyle.Top);
@@ -101,7 +100,7 @@ internal partial class Desk : Form
             head.Controls.Add(clear);
             whole.Parent = head; whole.SetBounds(17, 78, 175, 32); whole.Margin = new Padding(0);
             StudioButton treeReview = new StudioButton { Text = "Tree materials…", Bounds = new Rectangle(220, 76, 170, 32) };
-            treeReview.Click += treeReloaded;
+            treeReview.Click += new TreeOptionsButton { state = treeOptions, f = f }.Click;
             head.Controls.Add(treeReview);
             Hint(treeReview, "Review local tree-branch suggestions or restore source building materials for this project.");
             head.Resize += (s, e) => { clear.Left = head.Width - 82; search.Width = head.Width - 109; };
@@ -133,7 +132,7 @@ internal partial class Desk : Form
             }
         }
         RefreshRibbon();
-        if (treeReload)
+        if (treeOptions.treeReload)
         {
             string file = currentFile;
             CameraData camera = fly.Camera;
@@ -240,15 +239,13 @@ internal partial class Desk : Form
     {
         // Each run gets its own GUID folder, so concurrent or leftover jobs never share
         // request.json or result.json.
-        string job = Path.Combine(saveDir, "import-jobs", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(job);
-        string requestPath = Path.Combine(job, "request.json");
-        string output = Path.Combine(job, "result.json");
+        string jobFolder = Path.Combine(saveDir, "import-jobs", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(jobFolder);
+        string requestPath = Path.Combine(jobFolder, "request.json");
+        string output = Path.Combine(jobFolder, "result.json");
         File.WriteAllText(requestPath, json.Serialize(request));
 
-        ImportReply result = null;
-        Exception failure = null;
-        bool completed = false, cancelled = false;
+        var job = new ImportJob { owner = this, output = output };
         using (var dialog = ToolDialog(title, 500, 180))
         using (var process = new Process())
         using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
@@ -258,32 +255,23 @@ internal partial class Desk : Form
             var cancel = new StudioButton { Text = "Cancel", Location = new Point(370, 120), Size = new Size(106, 34) };
             dialog.Controls.Add(label); dialog.Controls.Add(bar); dialog.Controls.Add(cancel);
             process.StartInfo = new ProcessStartInfo(helper, "\"" + Path.GetFullPath(requestPath) + "\" \"" + Path.GetFullPath(output) + "\"") {
-                UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetFullPath(job) };
-            cancel.Click += (s, e) => dialog.DialogResult = DialogResult.Cancel;
-            dialog.FormClosing += (s, e) => {
-                // Any close before the process finished counts as a cancel. The importer is
-                // killed, and a failure to kill it is ignored.
-                if (!completed) { cancelled = true; if (!process.HasExited) try { process.Kill(); } catch { } }
-            };
-            // Polling runs on the UI thread every 100 ms, so the dialog is closed without touching
-            // controls from another thread.
-            timer.Tick += (sender, e) => {
-                // Once Cancel has set a result, a later tick must not overwrite it with OK.
-                if (dialog.DialogResult != DialogResult.None) return;
-                if (process.HasExited) {
-                    completed = true;
-                    timer.Stop(); dialog.DialogResult = DialogResult.OK;
-                }
-            };
+                UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetFullPath(jobFolder) };
+            // Any close before the process finished counts as a cancel and kills the importer.
+            // Polling runs on the UI thread every 100 ms and reads result.json once it exits.
+            var progress = new ImportProgressWindow { f = dialog, job = job };
+            var stop = new ImportCancel { process = process, progress = progress, job = job };
+            cancel.Click += progress.CloseClicked;
+            dialog.FormClosing += stop.Closing;
+            timer.Tick += new ImportPoll { timer = timer, cancel = stop, progress = progress, job = job }.Tick;
             try {
                 process.Start(); timer.Start();
                 dialog.ShowDialog(this);
                 // Waiting up to 3 s gives the killed importer time to release its files before the
                 // job folder is deleted in finally.
-                if (cancelled) { try { process.WaitForExit(3000); } catch { } return null; }
-                if (failure != null) throw failure;
-                return result;
-            } finally { timer.Stop(); try { Directory.Delete(job, true); } catch { } }
+                if (job.cancelled) { try { process.WaitForExit(3000); } catch { } return null; }
+                if (job.failure != null) throw job.failure;
+                return job.result;
+            } finally { timer.Stop(); try { Directory.Delete(jobFolder, true); } catch { } }
         }
     }
 
@@ -294,10 +282,7 @@ internal partial class Desk : Form
             var worldBox = new StudioComboBox { Location = new Point(24, 60), Width = 360, DropDownStyle = ComboBoxStyle.DropDownList };
             worldBox.Items.AddRange(worlds);
             var dim = new StudioComboBox { Location = new Point(24, 122), Width = 360, DropDownStyle = ComboBoxStyle.DropDownList };
-            worldBox.SelectedIndexChanged += (s, e) => {
-                dim.Items.Clear();
-                foreach (var d in ((ImportWorld)worldBox.SelectedItem).dimensions) dim.Items.Add(d);
-                dim.SelectedIndex = 0; };
+            worldBox.SelectedIndexChanged += new cw { world = worldBox, dim = dim }.WorldChanged;
             // This is set after the handler is attached so the dimension list is filled for the
             // first world. The caller has already rejected an empty world list.
             worldBox.SelectedIndex = 0;
@@ -322,7 +307,7 @@ internal partial class Desk : Form
             accept.Click += (s, e) => {
                 var world = (ImportWorld)worldBox.SelectedItem;
                 // With no dimension selected, dimension 0 is sent.
-                request["world"] = world.path; request["format"] = world.format; request["dimension"] = dim.SelectedIndex < 0 ? 0 : world.dimensions[dim.SelectedIndex].id;
+                request["world"] = world.id; request["format"] = world.kind; request["dimension"] = dim.SelectedIndex < 0 ? (object)0 : (string)dim.SelectedItem;
                 request["x0"] = (int)numbers[0].Value; request["y0"] = (int)numbers[1].Value; request["z0"] = (int)numbers[2].Value;
                 request["x1"] = (int)numbers[3].Value; request["y1"] = (int)numbers[4].Value; request["z1"] = (int)numbers[5].Value;
                 dialog.DialogResult = DialogResult.OK; };

@@ -194,6 +194,8 @@ internal partial class Desk : Form
 	/// Zero-based layer index: number box value 1 gives Y=0.
 	/// </summary>
 	private int Y { get { return (int)layer.Value - 1; } }
+	private int GridY(int index) { return index / (b.W * b.L); }
+	private void SetView(int index) { mode.SelectedIndex = index; }
 	/// <summary>
 	/// An odd rotation swaps width and length, e.g. W=10, L=4 with rotation 1 gives RW=4 and RL=10.
 	/// </summary>
@@ -219,7 +221,7 @@ internal partial class Desk : Form
 	}
 	public void LoadFile(string path)
 	{
-		if(Path.GetExtension(path).Equals(".citadel",StringComparison.OrdinalIgnoreCase))Guard(()=>OpenCitadel(path));else Guard(()=>LoadBuildFile(path));
+		if(Path.GetExtension(path).Equals(".citadel",StringComparison.OrdinalIgnoreCase))Guard(()=>ImportProjectFile(path));else Guard(()=>LoadBuildFile(path));
 	}
 
 	private void ValidateState()
@@ -234,7 +236,7 @@ internal partial class Desk : Form
 		// Finished layers outside the build height are dropped and repeats collapsed.
 		state.Done=(state.Done??new List<int>()).Where(y=>y>=0&&y<b.H).Distinct().ToList();
 		// Null collections are replaced so later lookups need no null checks.
-		state.HytaleMappings=state.HytaleMappings??new Dictionary<string,string>();state.Labels=state.Labels??new Dictionary<string,string>();state.Colors=state.Colors??new Dictionary<string,int>();state.ColorSources=state.ColorSources??new Dictionary<string,string>();state.Collected=state.Collected??new Dictionary<string,int>();ValidateSections();
+		state.HytaleMappings=state.HytaleMappings??new Dictionary<string,string>();state.Labels=state.Labels??new Dictionary<string,string>();state.Colors=state.Colors??new Dictionary<string,int>();state.ColorSources=state.ColorSources??new Dictionary<string,string>();state.Collected=state.Collected??new Dictionary<string,int>();state.NativeExportChoices=state.NativeExportChoices??new Dictionary<string,HytaleBlock>();ValidateSections();
 	}
 	private void KeepSaveWarningVisible()
 	{
@@ -245,6 +247,32 @@ internal partial class Desk : Form
 		// Setting the text raises TextChanged again, and this flag stops that nested call from
 		// re-entering.
 		updatingSaveWarning=true;try{status.Text=message;}finally{updatingSaveWarning=false;}
+	}
+	/// <summary>
+	/// Opens a build: non-.schem files go through the importer first (null means cancelled). Its
+	/// progress file is read before the open build is saved and let go; an unreadable one stops the
+	/// open rather than being replaced by empty progress.
+	/// </summary>
+	private void LoadBuildFile(string path)
+	{
+		string prepared=PrepareImport(path);if(prepared==null)return;
+		Build build=ReadBuildForOpen(prepared);
+		ProgressData loaded=new ProgressData();string progressPath=Path.Combine(saveDir,build.Key+".json");
+		if(File.Exists(progressPath))try{loaded=json.Deserialize<ProgressData>(File.ReadAllText(progressPath))??new ProgressData();}
+		catch(Exception ex){throw new InvalidDataException("The saved progress for "+build.Name+" could not be read, so the build was not opened. Restore access to "+progressPath+" and try again.\n\nDetails: "+ex.Message,ex);}
+		if(b!=null){if(!Save())return;EndReplacementPreview(false);selectingSection=false;ResetMeasurement();foreach(Image image in textures.Values)image.Dispose();textures.Clear();}
+		if(loaded.UseTreeMaterials)TreeMaterials.Apply(build,loaded.HytaleMappings);
+		b=build;currentFile=prepared;
+		totals=new int[b.Palette.Length];layerTotals=new int[b.H];
+		for(int i=0;i<b.Data.Length;i++)if(b.Solid(b.Data[i])){totals[b.Data[i]]++;layerTotals[i/(b.W*b.L)]++;}
+		// Every state of one material shares the first palette id with its material key.
+		var first=new Dictionary<string,int>();groups=new int[b.Palette.Length];
+		for(int i=0;i<b.Palette.Length;i++){if(b.Palette[i]==null){groups[i]=i;continue;}string key=b.MaterialKey(i);int g;if(!first.TryGetValue(key,out g))first[key]=g=i;groups[i]=g;}
+		placement=b.Palette.Select(BlockPlacement.Read).ToArray();blockShapes=b.Palette.Select(BlockShape.Read).ToArray();
+		sectionTotals=null;sectionScene=null;
+		if(!treeReloading)ResetViewMemory();
+		LoadTextures();ApplyState(loaded);ResetHistory();Fit();SaveSession();
+		if(!Testing){PromptFirstAssets();if(HytaleAssets.Ensure()){LoadHytaleMaterials();RefreshColors();ShowMatchReview(true);}}
 	}
 	private Build ReadBuildForOpen(string path)
 	{

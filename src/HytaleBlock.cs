@@ -13,7 +13,9 @@ class HytaleBlock
     public override string ToString() { return Name + "  [" + Id + "]"; }
 }
 
-class HytaleMatch { public HytaleBlock Block; public string Reason; public bool NeedsReview, UserChosen, TreeContext; }
+class HytaleMatch { public HytaleBlock Block; public string Reason; public bool NeedsReview, UserChosen, TreeContext;
+    /// <summary>The block's name, or the reason when there is no block.</summary>
+    public string ShortText { get { return Block != null ? Block.Name : Reason; } } }
 
 class HytaleVisual { public Image Plan; public ModelQuad[] Model; public bool Leaves, Posed, Fullbright; public Image[] Faces = new Image[6]; }
 

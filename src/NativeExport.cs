@@ -10,6 +10,10 @@ using System.Web.Script.Serialization;
 sealed class NativeExportMaterial
 {
     public int[] Ids;
+    /// <summary>The group key, the first palette id, and the Hytale block the plan now uses for it.</summary>
+    public string Key;
+    public int Id;
+    public HytaleBlock Block;
     public string Name;
     public int Count;
     public int Blocked;
@@ -102,6 +106,9 @@ static class NativePrefabExport
                 continue;
             }
             HytaleBlock block = match == null ? null : match.Block;
+            // A source whose own match cannot be exported needs a substitution, chosen or not.
+            if (!HytaleAssets.Exportable(userChoice ? matches[id]?.Block : block))
+                plan.BlockedSources.Add(new NativeExportBlockedSource { Code = NativeExportCode.TextureRequiresSubstitution, PaletteIndex = id });
             if (!HytaleAssets.Exportable(block))
             {
                 plan.Errors.Add(label + ": " + (block != null && block.StandInSource != null
@@ -468,6 +475,17 @@ static class NativePrefabExport
         finally { if (File.Exists(temp)) File.Delete(temp); }
     }
 
+    /// <summary>
+    /// Only letters, digits and underscores are kept, capped at 60 characters. An empty name falls
+    /// back to Build.
+    /// </summary>
+    public static string SafeName(string name)
+    {
+        string safeName = Regex.Replace(name ?? "Build", "[^A-Za-z0-9_]", "_");
+        if (safeName.Length > 60) safeName = safeName.Substring(0, 60);
+        return safeName.Length == 0 ? "Build" : safeName;
+    }
+
     /// <summary>Writes a small experimental asset pack.</summary>
     public static void WriteAssetPack(string path, NativeExportPlan plan, bool acknowledgeWarnings,
         bool includeAir = false)
@@ -482,11 +500,7 @@ static class NativePrefabExport
         // Both intermediates share one GUID stamp in the output directory. The prefab copy needs
         // the .prefab.json suffix because Write rejects other names.
         string temp = Path.Combine(parent, stamp + ".tmp");
-        // Only letters, digits and underscores are kept, capped at 60 characters. An empty name
-        // falls back to Build.
-        string safeName = Regex.Replace(plan.Build.Name ?? "Build", "[^A-Za-z0-9_]", "_");
-        if (safeName.Length > 60) safeName = safeName.Substring(0, 60);
-        if (safeName.Length == 0) safeName = "Build";
+        string safeName = SafeName(plan.Build.Name);
         try
         {
             // Write enforces the warning acknowledgement and the size limit for the pack as well.

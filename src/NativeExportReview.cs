@@ -13,7 +13,7 @@ internal static class NativeExportReview {
         // different entries.
         return Enumerable.Range(0,b.Palette.Length).Where(i=>plan.Counts[i]>0&&b.Solid(i)&&!NativePrefabExport.Utility(b.Palette[i]))
             .GroupBy(i=>individual?i.ToString():b.MaterialKey(i))
-            .Select(g=>{int first=g.First();return new NativeExportMaterial{Ids=g.ToArray(),Name=(individual?b.Palette[first]:b.Palette[first].Split('[')[0]).Replace("minecraft:","").Replace('_',' ')+(b.TreeTargets.ContainsKey(first)?" [tree group]":""),Count=g.Sum(i=>plan.Counts[i]),Blocked=g.Where(i=>plan.Palette[i]==null).Sum(i=>plan.Counts[i])};})
+            .Select(g=>{int first=g.First();HytaleBlock block=null;if(plan.Palette[first]!=null)HytaleAssets.Blocks.TryGetValue(plan.Palette[first].Name,out block);return new NativeExportMaterial{Key=g.Key,Id=first,Block=block,Ids=g.ToArray(),Name=(individual?b.Palette[first]:b.Palette[first].Split('[')[0]).Replace("minecraft:","").Replace('_',' ')+(b.TreeTargets.ContainsKey(first)?" [tree group]":""),Count=g.Sum(i=>plan.Counts[i]),Blocked=g.Where(i=>plan.Palette[i]==null).Sum(i=>plan.Counts[i])};})
             .OrderByDescending(g=>g.Blocked>0).ThenByDescending(g=>g.Blocked).ThenBy(g=>g.Name).ToArray();
     }
     public static string WarningSummary(NativeExportPlan plan) {

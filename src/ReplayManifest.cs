@@ -26,7 +26,13 @@ internal class NativeExportPlan
     /// Warnings never block export. Errors and an empty build do.
     /// </summary>
     public bool Ready { get { return Blocks > 0 && Errors.Count == 0; } }
+    public NativeExportStatus Status { get { return !Ready ? NativeExportStatus.Blocked : Warnings.Count > 0 ? NativeExportStatus.ReadyWithWarnings : NativeExportStatus.ReadyExact; } }
+    /// <summary>Palette ids whose match has no native block, so export needs a replacement for them.</summary>
+    public readonly List<NativeExportBlockedSource> BlockedSources = new List<NativeExportBlockedSource>();
 }
+internal enum NativeExportStatus { Blocked, ReadyExact, ReadyWithWarnings }
+internal enum NativeExportCode { TextureRequiresSubstitution }
+internal class NativeExportBlockedSource { public NativeExportCode Code; public int PaletteIndex; }
 
 /// <summary>
 /// Source-block-driven native placement. Every index is independently checked against the source and

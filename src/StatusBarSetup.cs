@@ -37,6 +37,10 @@ internal class BuildSection {
     public string Id = Guid.NewGuid().ToString("N");
     public string Name = "Section";
     public int X0, Y0, Z0, X1, Y1, Z1;
+    /// <summary>Extents on each axis; bounds are inclusive, so X0 = X1 is one block wide. Not saved.</summary>
+    [System.Web.Script.Serialization.ScriptIgnore] public int Width { get { return X1 - X0 + 1; } }
+    [System.Web.Script.Serialization.ScriptIgnore] public int Height { get { return Y1 - Y0 + 1; } }
+    [System.Web.Script.Serialization.ScriptIgnore] public int Depth { get { return Z1 - Z0 + 1; } }
     /// <summary>
     /// Bounds are inclusive on every axis.
     /// </summary>
@@ -116,6 +120,8 @@ internal class UpdateSource {
 
 internal class UpdatePreferences {
     public bool CheckOnStartup = true;
+    /// <summary>Nothing records a dismissed release, so only "no release" (up to date) stays hidden.</summary>
+    public bool Dismissed(ReleaseInfo release) { return release == null; }
 }
 
 internal class ReleaseInfo {
@@ -161,6 +167,13 @@ internal static class ReleaseCheck {
         // Compared with the running release; keep this in step with the version in the user agent
         // string in Fetch.
         return Number(info.version) > Number("1.5.2");
+    }
+    /// <summary>The release at the address when it is newer than this one, else null.</summary>
+    public static ReleaseInfo Check(string address) { ReleaseInfo found = Fetch(address); return Newer(found) ? found : null; }
+    /// <summary>Parse and address messages are written for users; anything else is a connection failure.</summary>
+    public static string Friendly(Exception error) {
+        Exception e = error is AggregateException ? ((AggregateException)error).GetBaseException() : error;
+        return e is InvalidDataException ? e.Message : "Couldn’t check for updates. Check your internet connection and try again.";
     }
     public static ReleaseInfo Fetch(string address) {
         Stopwatch clock = Stopwatch.StartNew();
