@@ -63,6 +63,9 @@ internal partial class Desk : Form
         StyleText(search); search.Location = new Point(2, 68); search.Width = 292; search.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
         sideTop.Controls.Add(search);
         new ToolTip().SetToolTip(search, "Search materials by name");
+        // Mono's grid scrolls a new current cell into view from the rows it shows, and a grid
+        // laid out with no height shows none; a minimum height keeps one row on show.
+        materials.MinimumSize = new Size(0, 160);
         materials.Dock = DockStyle.Fill; materials.BackgroundColor = StudioTheme.Card; materials.BorderStyle = BorderStyle.None;
         materials.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill; materials.AllowUserToAddRows = false; materials.AllowUserToDeleteRows = false;
         materials.AllowUserToResizeRows = false; materials.RowHeadersVisible = false; materials.SelectionMode = DataGridViewSelectionMode.FullRowSelect; materials.MultiSelect = false; materials.EnableHeadersVisualStyles = false;
