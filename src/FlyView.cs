@@ -132,7 +132,7 @@ class FlyView : Control {
 
     class MeshInput { public Build Build; public Color[] Colors; public int Mode, Layer; public int[][] Tiles; public ModelQuad[][] Models; public bool[] Leaves, Fullbright, Flat; }
 
-    static bool Visible(Build b, int mode, int layer, int x, int y, int z) {
+    static bool CellVisible(Build b, int mode, int layer, int x, int y, int z) {
         if (mode == 1 && y != layer || mode == 2 && y > layer) return false;
         int id = b.At(x, y, z); return b.Solid(id) && Opacity(b.Palette[id]) > 0;
     }
@@ -148,7 +148,7 @@ class FlyView : Control {
         int[,] step = { { 1, 0, 0 }, { -1, 0, 0 }, { 0, 1, 0 }, { 0, -1, 0 }, { 0, 0, 1 }, { 0, 0, -1 } };
         int y0 = m.Mode == 1 ? Math.Max(0, m.Layer) : 0, y1 = m.Mode == 1 ? Math.Min(b.H - 1, m.Layer) : m.Mode == 2 ? Math.Min(b.H - 1, m.Layer) : b.H - 1;
         for (int y = y0; y <= y1; y++) for (int z = 0; z < b.L; z++) for (int x = 0; x < b.W; x++) {
-            if (!Visible(b, m.Mode, m.Layer, x, y, z)) continue;
+            if (!CellVisible(b, m.Mode, m.Layer, x, y, z)) continue;
             int index = x + z * b.W + y * b.W * b.L, id = b.Data[index];
             bool dim = b.Highlight != null && !b.Highlight.Contains(index) || b.HighlightPalette != null && !b.HighlightPalette.Contains(id);
             float alpha = dim ? .22f : opacity[id];
@@ -171,7 +171,7 @@ class FlyView : Control {
             for (int f = 0; f < 6; f++) {
                 if (full) {
                     int nx = x + step[f, 0], ny = y + step[f, 1], nz = z + step[f, 2];
-                    if (Visible(b, m.Mode, m.Layer, nx, ny, nz)) { int other = b.At(nx, ny, nz); if (cube[other] && (opacity[other] >= 1 && !dim || other == id)) continue; }
+                    if (CellVisible(b, m.Mode, m.Layer, nx, ny, nz)) { int other = b.At(nx, ny, nz); if (cube[other] && (opacity[other] >= 1 && !dim || other == id)) continue; }
                 }
                 foreach (var box in boxes) { Box(v, box, f, x, y, z, tiles[f], bright ? 1f : new[] { .7f, .7f, 1f, .5f, .85f, .85f }[f], c, tiles[f] != 0, alpha); faces++; }
             }
@@ -257,7 +257,7 @@ class FlyView : Control {
         }
         for (int i = 0; i < scene.W + scene.H + scene.L + 3; i++) {
             if (cell[0] < 0 || cell[1] < 0 || cell[2] < 0 || cell[0] >= scene.W || cell[1] >= scene.H || cell[2] >= scene.L) return false;
-            if (Visible(scene, mode, layer, cell[0], cell[1], cell[2])) { x = cell[0]; y = cell[1]; z = cell[2]; return true; }
+            if (CellVisible(scene, mode, layer, cell[0], cell[1], cell[2])) { x = cell[0]; y = cell[1]; z = cell[2]; return true; }
             int a = next[0] < next[1] ? (next[0] < next[2] ? 0 : 2) : (next[1] < next[2] ? 1 : 2);
             cell[a] += stepDir[a]; next[a] += delta[a];
         }
@@ -324,7 +324,11 @@ class FlyView : Control {
     protected override void OnPaint(PaintEventArgs e) {
         if (rc == IntPtr.Zero || !GL.wglMakeCurrent(dc, rc)) { e.Graphics.Clear(StudioTheme.Canvas); return; }
         Render(); GL.SwapBuffers(dc);
+        // Mesa's software renderer learns a new window size only at a swap, so the first frame at
+        // a new size is drawn again.
+        if (ClientSize != frameSize) { frameSize = ClientSize; Render(); GL.SwapBuffers(dc); }
     }
+    System.Drawing.Size frameSize = System.Drawing.Size.Empty;
     protected override void OnPaintBackground(PaintEventArgs e) { }
     protected override void OnResize(EventArgs e) { base.OnResize(e); Invalidate(); }
 

@@ -33,6 +33,8 @@ int SwapBuffers(void *dc) {
     Display *d = open_display();
     if (!d || !dc) return 0;
     glXSwapBuffers(d, (GLXDrawable)(uintptr_t)dc);
+    /* Mesa's software path sends the frame as requests on this connection: send them now. */
+    XFlush(d);
     return 1;
 }
 
