@@ -211,13 +211,13 @@ class FlyView : Control {
     }
 
     double[] Centre() { return scene == null ? new double[] { 0, 0, 0 } : new[] { scene.W / 2.0, (mode == 1 ? layer + .5 : mode == 2 ? (layer + 1) / 2.0 : scene.H / 2.0), scene.L / 2.0 }; }
-    double Size() { return scene == null ? 16 : Math.Sqrt((double)scene.W * scene.W + (double)scene.H * scene.H + (double)scene.L * scene.L); }
+    double SceneSize() { return scene == null ? 16 : Math.Sqrt((double)scene.W * scene.W + (double)scene.H * scene.H + (double)scene.L * scene.L); }
     double[] Forward() { double y = cam.Yaw * Math.PI / 180, p = cam.Pitch * Math.PI / 180; return new[] { Math.Sin(y) * Math.Cos(p), Math.Sin(p), -Math.Cos(y) * Math.Cos(p) }; }
 
     /// <summary>Places the camera so the whole scene fits, keeping the viewing direction.</summary>
     public void Fit() {
         if (cam.Pitch > -10) cam.Pitch = -25;
-        double[] c = Centre(), f = Forward(); double d = Size() / 2 / Math.Sin(Fov / 2 * Math.PI / 180) * 1.05 + 1;
+        double[] c = Centre(), f = Forward(); double d = SceneSize() / 2 / Math.Sin(Fov / 2 * Math.PI / 180) * 1.05 + 1;
         cam.X = c[0] - f[0] * d; cam.Y = c[1] - f[1] * d; cam.Z = c[2] - f[2] * d; Invalidate();
     }
     /// <summary>Orbits the camera about the scene's vertical axis.</summary>
@@ -305,7 +305,7 @@ class FlyView : Control {
             var pin = GCHandle.Alloc(atlasPixels, GCHandleType.Pinned); try { GL.glTexImage2D(TEXTURE_2D, 0, (int)RGBA, Atlas, Atlas, 0, BGRA, UNSIGNED_BYTE, pin.AddrOfPinnedObject()); } finally { pin.Free(); }
             atlasDirty = false;
         }
-        double far = Math.Max(1000, Size() * 4 + Math.Sqrt(cam.X * cam.X + cam.Y * cam.Y + cam.Z * cam.Z) * 2), near = .05, h = Math.Tan(Fov / 2 * Math.PI / 180) * near, w = h * Width / Math.Max(1, Height);
+        double far = Math.Max(1000, SceneSize() * 4 + Math.Sqrt(cam.X * cam.X + cam.Y * cam.Y + cam.Z * cam.Z) * 2), near = .05, h = Math.Tan(Fov / 2 * Math.PI / 180) * near, w = h * Width / Math.Max(1, Height);
         GL.glMatrixMode(PROJECTION); GL.glLoadIdentity(); GL.glFrustum(-w, w, -h, h, near, far);
         GL.glMatrixMode(MODELVIEW); GL.glLoadIdentity(); GL.glRotated(-cam.Pitch, 1, 0, 0); GL.glRotated(cam.Yaw, 0, 1, 0); GL.glTranslated(-cam.X, -cam.Y, -cam.Z);
         GL.glEnable(DEPTH_TEST); GL.glEnable(ALPHA_TEST); GL.glAlphaFunc(GREATER, .1f);
@@ -373,7 +373,7 @@ class FlyView : Control {
     protected override void OnKeyUp(KeyEventArgs e) { shift = e.Shift; held.Remove(e.KeyCode); if (held.Count == 0) { move.Stop(); if (dragButton == MouseButtons.None) Navigation(false); } base.OnKeyUp(e); }
     protected override void OnLostFocus(EventArgs e) { held.Clear(); move.Stop(); Navigation(false); base.OnLostFocus(e); }
     void Step() {
-        double speed = Math.Max(.15, Size() / 160) * (shift || (ModifierKeys & Keys.Shift) != 0 ? 4 : 1), yaw = cam.Yaw * Math.PI / 180; double[] f = Forward();
+        double speed = Math.Max(.15, SceneSize() / 160) * (shift || (ModifierKeys & Keys.Shift) != 0 ? 4 : 1), yaw = cam.Yaw * Math.PI / 180; double[] f = Forward();
         foreach (Keys k in held) {
             if (k == Keys.W || k == Keys.S) { double s = k == Keys.W ? speed : -speed; cam.X += f[0] * s; cam.Y += f[1] * s; cam.Z += f[2] * s; }
             if (k == Keys.D || k == Keys.A) { double s = k == Keys.D ? speed : -speed; cam.X += Math.Cos(yaw) * s; cam.Z += Math.Sin(yaw) * s; }
