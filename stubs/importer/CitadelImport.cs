@@ -101,7 +101,8 @@ static class CitadelImport {
     static Grid Prefab(string path) {
         var root = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
         if (root == null || !root.ContainsKey("blocks")) throw new InvalidDataException("The prefab has no blocks list.");
-        var cells = ((object[])root["blocks"]).Select(C).Concat(root.ContainsKey("fluids") && root["fluids"] is object[] ? ((object[])root["fluids"]).Select(C) : new Dictionary<string, object>[0]).ToArray();
+        Func<string, IEnumerable<Dictionary<string, object>>> list = key => root.ContainsKey(key) && root[key] is System.Collections.IEnumerable ? ((System.Collections.IEnumerable)root[key]).Cast<object>().Select(C) : new Dictionary<string, object>[0];
+        var cells = list("blocks").Concat(list("fluids")).ToArray();
         if (cells.Length == 0) throw new InvalidDataException("The prefab is empty.");
         int[] lo = { cells.Min(c => I(c["x"])), cells.Min(c => I(c["y"])), cells.Min(c => I(c["z"])) };
         var g = new Grid(cells.Max(c => I(c["x"])) - lo[0] + 1, cells.Max(c => I(c["y"])) - lo[1] + 1, cells.Max(c => I(c["z"])) - lo[2] + 1); g.Origin = lo;
