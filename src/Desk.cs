@@ -271,8 +271,10 @@ internal partial class Desk : Form
 		placement=b.Palette.Select(BlockPlacement.Read).ToArray();blockShapes=b.Palette.Select(BlockShape.Read).ToArray();
 		sectionTotals=null;sectionScene=null;
 		if(!treeReloading)ResetViewMemory();
-		LoadTextures();ApplyState(loaded);ResetHistory();Fit();SaveSession();
-		if(!Testing){PromptFirstAssets();if(HytaleAssets.Ensure()){LoadHytaleMaterials();RefreshColors();ShowMatchReview(true);}}
+		// The first-use prompt comes before ApplyState matches the materials, so textures connected
+		// there are used at once; the automatic review needs connected assets.
+		LoadTextures();if(!Testing)PromptFirstAssets();ApplyState(loaded);ResetHistory();Fit();SaveSession();
+		if(!Testing&&HytaleAssets.Ensure())ShowMatchReview(true);
 	}
 	private Build ReadBuildForOpen(string path)
 	{
