@@ -72,11 +72,10 @@ static class MaterialColors {
     /// <summary>One sample per block texture of the connected Hytale archive, computed once per archive.</summary>
     public static IEnumerable<MaterialSample> Hytale {
         get {
-            var entries = HytaleAssets.BlockTextureEntries();
-            if (HytaleAssets.ArchivePath == null || !entries.Any()) return new MaterialSample[0];
+            if (!HytaleAssets.Ensure()) return new MaterialSample[0];
             if (sampledArchive == HytaleAssets.ArchivePath) return sampled;
             var list = new List<MaterialSample>();
-            foreach (var e in entries) {
+            foreach (var e in HytaleAssets.BlockTextureEntries()) {
                 try {
                     using (Stream s = e.Open()) using (var image = Image.FromStream(s)) {
                         var small = new Bitmap(32, 32);
