@@ -80,11 +80,14 @@ static class ModelPlacement {
             float x = v[0], y = v[1], z = v[2];
             if (open) { float t = y; y = z; z = 1 - t; }
             else if (upper) y += 1 - top;
-            // Quarter turns clockwise seen from above: the south side goes to the west side.
-            for (int c = 0; c < turns; c++) { float t = x; x = 1 - z; z = t; }
+            Quarter(ref x, ref z, turns);
             return new[] { x, y, z };
         });
     }
+    /// <summary>Quarter turns clockwise seen from above, about the cell centre: the south side goes to the west side.</summary>
+    static void Quarter(ref float x, ref float z, int turns) { for (int c = 0; c < turns; c++) { float t = x; x = 1 - z; z = t; } }
+    /// <summary>A turned copy of the model, as an unposed model follows its block's facing.</summary>
+    public static ModelQuad[] Turn(ModelQuad[] model, int turns) { return Map(model, v => { Quarter(ref v[0], ref v[2], turns); return v; }); }
 
     /// <summary>A thin fan rising from the south wall toward the north, for dead_*_coral_wall_fan.</summary>
     public static ModelQuad[] DeadWallCoral(string state) {

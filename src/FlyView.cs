@@ -101,10 +101,8 @@ class FlyView : Control {
             for (int f = 0; f < 6; f++) faceTiles[i][f] = tileOf(v.Faces[f]);
             leaves[i] = v.Leaves; fullbright[i] = v.Fullbright;
             if (v.Model != null) {
-                int turns = v.Posed ? 0 : Math.Max(0, BlockPlacement.Read(build.Palette[i]).Direction);
-                models[i] = v.Model.Select(q => { var r = new ModelQuad { Points = (float[])q.Points.Clone(), UV = (float[])q.UV.Clone(), DoubleSided = q.DoubleSided };
-                    for (int k = 0; k < 4; k++) for (int c = 0; c < turns; c++) { float x = r.Points[k * 3], z = r.Points[k * 3 + 2]; r.Points[k * 3] = 1 - z; r.Points[k * 3 + 2] = x; }
-                    return r; }).ToArray();
+                // Copied here, since the caller's cached models must not be read from the worker.
+                models[i] = ModelPlacement.Turn(v.Model, v.Posed ? 0 : Math.Max(0, BlockPlacement.Read(build.Palette[i]).Direction));
             }
         }
         atlasDirty = true;
