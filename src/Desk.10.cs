@@ -54,7 +54,7 @@ partial class Desk {
                 list.Controls.Clear();
                 foreach(var c in choices.Where(c=>c.Area==area)){
                     var b=new Button{Text=c.Title,Tag=c.Description,Width=505,Height=58,TextAlign=ContentAlignment.MiddleLeft,Padding=new Padding(8,5,8,5),Margin=new Padding(0,0,0,6)};
-                    b.Click+=delegate{selected=c.Action;f.Close();};
+                    b.Click+=delegate{selected=c.Action;f.Close();};help.SetToolTip(b,c.Description);
                     list.Controls.Add(b);
                 }
             };

@@ -21,8 +21,9 @@ partial class Desk : Form
   // when a section is active; otherwise only layer Y is counted.
   int[] section=whole.Checked?(ActiveSection==null?totals:sectionTotals??(sectionTotals=ScopeCounts(null))):ScopeCounts(Y),counts=new int[section.Length];for(int i=0;i<section.Length;i++)counts[groups[i]]+=section[i];
   materials.Rows.Clear();
-  // Only group representatives (groups[i]==i) are listed, largest count first.
-  foreach(int i in Enumerable.Range(0,counts.Length).Where(i=>groups[i]==i).OrderByDescending(i=>counts[i]))
+  // Only group representatives (groups[i]==i) whose name or block id holds the search text are
+  // listed, largest count first.
+  foreach(int i in Enumerable.Range(0,counts.Length).Where(i=>groups[i]==i&&(LabelFor(i)+"\n"+b.Palette[i]).IndexOf(search.Text,StringComparison.OrdinalIgnoreCase)>=0).OrderByDescending(i=>counts[i]))
   {
    int collected;state.Collected.TryGetValue(MaterialInventoryKey(i),out collected);
    int row=materials.Rows.Add(LabelFor(i),counts[i],collected);
@@ -225,9 +226,8 @@ partial class Desk : Form
  public void Smoke(string path,string outDir)
  {
   // Saves go under the output folder so the test run leaves user data untouched.
-  saveDir=Path.Combine(outDir,"test-data");LoadFile(path);
+  Directory.CreateDirectory(outDir);saveDir=Path.Combine(outDir,"test-data");LoadFile(path);
   if(b==null)throw new Exception("Load failed");
-  Directory.CreateDirectory(outDir);
   File.WriteAllText(Path.Combine(outDir,"inspection.txt"),b.Name+"\n"+b.W+" x "+b.H+" x "+b.L+"\n"+totals.Sum()+" non-air blocks\n"+b.Palette.Length+" states\n"+string.Join("\n",b.Palette.Where(x=>x!=null).Take(25)));
   layer.Value=Math.Max(1,b.H/2);
   using(Bitmap img=new Bitmap(1100,760)){using(Graphics g=Graphics.FromImage(img)){mode.SelectedIndex=0;

@@ -268,7 +268,7 @@ partial class Desk : Form {
   if(id<0){MessageBox.Show(owner??this,"Select a material in the list first.");return false;}
   var autoTree=TreeAutomaticMatch(id);
   using(var picker=new HytaleBlockPicker(b.Palette[id],hytaleMatches[id]?.Block,
-        autoTree==null?HytaleAssets.Match(b.Palette[id]).Block:autoTree.Block,saveDir,autoTree)){
+        autoTree==null?HytaleAssets.Match(b.Palette[id]).Block:autoTree.Block,saveDir,autoTree,v=>MaterialCompatible(id,v))){
    var dialogResult=picker.ShowDialog(owner??this);
    string key=MaterialMappingKey(id);
    // Yes only starts a preview and saves nothing; Retry removes the mapping, OK stores it, and any

@@ -242,7 +242,7 @@ partial class Desk : Form
             FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 60, Padding = new Padding(22,10,0,0) };
             // Disabled while a check runs or when no update address is configured.
             StudioButton check = new StudioButton { Text = checkingUpdate ? "Checking…" : "Check now", AutoSize = true, Enabled = !checkingUpdate && !string.IsNullOrEmpty(updateAddress) };
-            check.Click += delegate { CheckUpdates(true); };
+            check.Click += new UpdateDialog { dialog = dialog, owner = this }.CheckAgain;
             StudioButton download = new StudioButton { Text = "Download update", Primary = true, AutoSize = true, Visible = availableRelease != null };
             download.Click += delegate
             {

@@ -189,7 +189,7 @@ partial class Desk : Form
         // the new axis.
         Action apply = () => { int limit=new[]{source.W,source.H,source.L}[axis.SelectedIndex]; if(slider.Maximum!=limit){slider.Maximum=limit;slider.Value=Math.Max(1,limit/2);} cutAxis=axis.SelectedIndex; cutPosition=slider.Value; cutEnabled=enabled.Checked; cutReverse=reverse.Checked; mode.SelectedIndex=3; cutScene=null; RefreshAll(); };
         // Each change restarts the 300 ms timer, so a drag redraws only once the input settles.
-        Action queue = () => { label.Text = "Looking " + (cutReverse ? "away from" : "toward") + " " + axis.Text + " · position " + cutPosition + " · hover a block to inspect; left-click selects; Escape clears"; timer.Stop(); timer.Start(); };
+        Action queue = () => { label.Text = "Looking " + (reverse.Checked ? "away from" : "toward") + " " + axis.Text + " · position " + slider.Value + " · hover a block to inspect; left-click selects; Escape clears"; timer.Stop(); timer.Start(); };
         timer.Tick += (s,e) => { timer.Stop(); apply(); Focus(); }; slider.ValueChanged += (s,e) => queue(); axis.SelectedIndexChanged += (s,e) => queue(); enabled.CheckedChanged += (s,e) => queue(); reverse.CheckedChanged += (s,e) => queue();
         var done = new StudioButton { Text="Done",Location=new Point(425,165),Size=new Size(110,36) }; done.Click += (s,e) => f.Close();
         f.Controls.AddRange(new Control[] { axis, enabled, reverse, slider, label, done });

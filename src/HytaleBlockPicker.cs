@@ -22,7 +22,7 @@ class HytaleBlockPicker : StudioDialog {
     /// <summary>A block's icon, else its top face; shared bitmaps the caller must not dispose.</summary>
     public static Bitmap Preview(HytaleBlock block) { return block == null ? null : HytaleAssets.IconFor(block) ?? HytaleAssets.ImageFor(block, 2, false); }
 
-    public HytaleBlockPicker(string source, HytaleBlock current, HytaleBlock suggested, string saveDir, HytaleMatch treeMatch) {
+    public HytaleBlockPicker(string source, HytaleBlock current, HytaleBlock suggested, string saveDir, HytaleMatch treeMatch, Func<HytaleBlock, bool> compatible) {
         Text = "Choose a Hytale replacement • " + source.Split('[')[0].Replace("minecraft:", "").Replace('_', ' ');
         Size = new Size(980, 640); MinimumSize = new Size(820, 520); StartPosition = FormStartPosition.CenterParent;
         HytaleMatch automatic = treeMatch ?? HytaleAssets.Match(source);
@@ -36,8 +36,8 @@ class HytaleBlockPicker : StudioDialog {
             left.Controls.Add(new PictureBox { Dock = DockStyle.Top, Height = 190, SizeMode = PictureBoxSizeMode.Zoom, Image = BlockPickerArt.Source(source, texture) });
             if (texture != null) texture.Dispose();
             var search = new ReplacementSearchBox { Dock = DockStyle.Top, BackColor = StudioTheme.Card, ForeColor = StudioTheme.Text };
-            // Candidates are ranked once; each keystroke only filters them.
-            var ranked = HytaleAssets.Blocks.Values.Where(v => v.StandInSource == null && v.TreeTextureSource == null).OrderByDescending(v => HytaleAssets.Relevance(source, v, suggested)).ThenBy(v => v.Name).ToArray();
+            // Only blocks the material rule keeps are offered. Candidates are ranked once; each keystroke only filters them.
+            var ranked = HytaleAssets.Blocks.Values.Where(v => v.StandInSource == null && v.TreeTextureSource == null && compatible(v)).OrderByDescending(v => HytaleAssets.Relevance(source, v, suggested)).ThenBy(v => v.Name).ToArray();
             Action populate = delegate {
                 list.BeginUpdate(); list.Items.Clear(); list.Items.AddRange(ranked.Where(v => Fits(search.Text, v)).Take(400).Cast<object>().ToArray()); list.EndUpdate();
                 if (list.Items.Count > 0) list.SelectedIndex = Math.Max(0, Array.IndexOf(list.Items.Cast<HytaleBlock>().ToArray(), current ?? suggested));

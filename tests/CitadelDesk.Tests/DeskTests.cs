@@ -97,6 +97,29 @@ public class DeskTests {
     }
 
     [Fact]
+    public void SectionProgressCountsOnlyTicksInsideTheSection() {
+        string folder; var d = Opened(out folder);
+        var section = new BuildSection { Name = "West wall", X0 = 0, X1 = 1, Y0 = 1, Y1 = 1, Z0 = 0, Z1 = 4 };
+        Get<ProgressData>(d, "state").Sections.Add(section);
+        Call(d, "SetSection", section);
+        Get<HashSet<int>>(d, "checkedBlocks").UnionWith(new[] { 25, 29 });
+        Call(d, "RefreshSectionUi");
+        Assert.Equal("1 of 7 section blocks placed", Get<Label>(d, "progressDetail").Text);
+    }
+
+    [Fact]
+    public void MaterialSearchListsOnlyMatchingNamesOrIds() {
+        string folder; var d = Opened(out folder);
+        var grid = Get<DataGridView>(d, "materials"); var search = Get<TextBox>(d, "search");
+        search.Text = "PLANK";
+        Assert.Equal(new[] { 2 }, grid.Rows.Cast<DataGridViewRow>().Select(r => (int)r.Tag));
+        search.Text = "zzz";
+        Assert.Equal(0, grid.Rows.Count);
+        search.Text = "";
+        Assert.Equal(5, grid.Rows.Count);
+    }
+
+    [Fact]
     public void ConnectedSelectionStaysOnItsLayerUnlessAllLayersAreAsked() {
         string folder; var d = Opened(out folder); Build b = Get<Build>(d, "b");
         int start = 1 + 0 * 5 + 1 * 25;
