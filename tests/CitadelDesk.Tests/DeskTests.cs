@@ -16,6 +16,12 @@ public class DeskTests {
         for (int i = 0; i < fields.Length; i += 2) Set(o, (string)fields[i], fields[i + 1]);
         return o;
     }
+    /// <summary>Makes the section of layer 2 at X 0–1 active: 7 wall blocks.</summary>
+    static void WestWall(Desk d) {
+        var section = new BuildSection { Name = "West wall", X0 = 0, X1 = 1, Y0 = 1, Y1 = 1, Z0 = 0, Z1 = 4 };
+        Get<ProgressData>(d, "state").Sections.Add(section);
+        Call(d, "SetSection", section);
+    }
     static Desk Opened(out string folder) { folder = Folder(); var d = NewDesk(folder); d.LoadFile(HouseSchem(folder)); return d; }
 
     [Fact]
@@ -86,9 +92,7 @@ public class DeskTests {
     [Fact]
     public void MarkingASectionLayerDoneTicksItsCells() {
         string folder; var d = Opened(out folder);
-        var section = new BuildSection { Name = "West wall", X0 = 0, X1 = 1, Y0 = 1, Y1 = 1, Z0 = 0, Z1 = 4 };
-        Get<ProgressData>(d, "state").Sections.Add(section);
-        Call(d, "SetSection", section);
+        WestWall(d);
         Get<StudioNumber>(d, "layer").Value = 2;
         Call(d, "ToggleScopeLayer");
         var expected = new[] { 0, 5, 10, 15, 20, 1, 21 }.Select(i => i + 25);
@@ -99,9 +103,7 @@ public class DeskTests {
     [Fact]
     public void SectionProgressCountsOnlyTicksInsideTheSection() {
         string folder; var d = Opened(out folder);
-        var section = new BuildSection { Name = "West wall", X0 = 0, X1 = 1, Y0 = 1, Y1 = 1, Z0 = 0, Z1 = 4 };
-        Get<ProgressData>(d, "state").Sections.Add(section);
-        Call(d, "SetSection", section);
+        WestWall(d);
         Get<HashSet<int>>(d, "checkedBlocks").UnionWith(new[] { 25, 29 });
         Call(d, "RefreshSectionUi");
         Assert.Equal("1 of 7 section blocks placed", Get<Label>(d, "progressDetail").Text);
