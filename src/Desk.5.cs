@@ -379,7 +379,7 @@ internal partial class Desk : Form
         // Layers marked done add their section layer totals, which are zero outside the section's
         // Y range. Ticked blocks count only inside the section and when their layer is not already
         // in Done, so no block is counted twice.
-        int total = sectionTotals.Sum(), done = state.Done.Sum(y => sectionLayerTotals[y]) + checkedBlocks.Count(i => { int y = i / (b.W * b.L); return InSection(i % b.W, y, i / b.W % b.L) && !state.Done.Contains(y); });
+        int total = sectionTotals.Sum(), done = state.Done.Sum(y => sectionLayerTotals[y]) + checkedBlocks.Count(i => { int y = i / (b.W * b.L); return section.Contains(i % b.W, y, i / b.W % b.L) && !state.Done.Contains(y); });
         projectMeta.Text = section.Name + "  /  X " + section.X0 + "–" + section.X1 + " · Y " + section.Y0 + "–" + section.Y1 + " · Z " + section.Z0 + "–" + section.Z1;
         progressNumber.Text = (total == 0 ? 0d : 100.0 * done / total).ToString("0") + "%";
         progressDetail.Text = done.ToString("N0") + " of " + total.ToString("N0") + " section blocks placed";
