@@ -36,8 +36,9 @@ static class BlockPickerArt
             // Isometric projection with y up: corner (0,0,0) lands at (120,130), (1,0,1) at
             // (120,182) and (0,1,0) at (120,42).
             Func<float, float, float, PointF> project = (x, y, z) => new PointF(120 + (x - z) * 66f, 130 + (x + z) * 26f - y * 88f);
-            // Painter's order: boxes with smaller X+Z lie further back and are drawn first.
-            foreach (var b in boxes.OrderBy(b => b.X + b.Z))
+            // Painter's order: lower boxes are drawn first, and on one level boxes with smaller X+Z
+            // lie further back and are drawn first.
+            foreach (var b in boxes.OrderBy(b => b.Y).ThenBy(b => b.X + b.Z))
             {
                 float x = b.X, y = b.Y, z = b.Z, w = b.W, h = b.H, d = b.D;
                 // Only the three visible faces are built: front (far z), right (far x) and top.

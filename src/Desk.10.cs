@@ -51,6 +51,7 @@ partial class Desk {
             var hint=new Label{Text="Hover over a tool for a short explanation.",Dock=DockStyle.Bottom,Height=28,ForeColor=StudioTheme.Muted};
             Action<string> populate=null;
             populate=delegate(string area){
+                foreach(Control old in list.Controls.Cast<Control>().ToArray())old.Dispose();
                 list.Controls.Clear();
                 foreach(var c in choices.Where(c=>c.Area==area)){
                     var b=new Button{Text=c.Title,Tag=c.Description,Width=505,Height=58,TextAlign=ContentAlignment.MiddleLeft,Padding=new Padding(8,5,8,5),Margin=new Padding(0,0,0,6)};

@@ -121,8 +121,8 @@ internal partial class Desk : Form {
             // Each item is a string[2] of title and body, read through object[] by array
             // covariance.
             var g=(object[])list.Items[e.Index];
-            e.Graphics.DrawString((string)g[0],StudioTheme.Title,new SolidBrush(StudioTheme.Accent),new Rectangle(r.X+16,r.Y+12,r.Width-36,24));
-            e.Graphics.DrawString((string)g[1],StudioTheme.Body,new SolidBrush(StudioTheme.Text),new Rectangle(r.X+16,r.Y+40,r.Width-36,r.Height-50));
+            using(var accent=new SolidBrush(StudioTheme.Accent)) e.Graphics.DrawString((string)g[0],StudioTheme.Title,accent,new Rectangle(r.X+16,r.Y+12,r.Width-36,24));
+            using(var text=new SolidBrush(StudioTheme.Text)) e.Graphics.DrawString((string)g[1],StudioTheme.Body,text,new Rectangle(r.X+16,r.Y+40,r.Width-36,r.Height-50));
         };
         // Close is the cancel button, so Escape also closes the guide.
         var close = new StudioButton { Text = "Close", Dock = DockStyle.Bottom, Height = 42, DialogResult = DialogResult.Cancel }; Hint(close, "Close the full guide and return to your build."); f.Controls.Add(new StudioListHost(list)); f.Controls.Add(close); f.CancelButton = close; f.ShowDialog(this);
@@ -251,7 +251,8 @@ internal partial class Desk : Form {
   // When there are no reports, the message depends on whether tree suggestions are on.
   text.Items.AddRange(b.TreeReports.Count==0 ? new[]{ state.UseTreeMaterials?"No confident tree branch suggestions in this build.":"Tree suggestions are off for this project."} : b.TreeReports.ToArray());
   f.Controls.Add(new Label { Text="Tree-shaped groups use nearby logs and foliage to suggest bark materials.\nSuggestions preserve source block positions and shapes. Review them before building.\nLarge or ambiguous wooden structures keep their normal materials.", Dock=DockStyle.Top, Height=78, Padding=new Padding(16,10,16,0) });
-  // The fill list is brought to the front so the top label keeps its height.
+  // The fill list is brought to the front so it docks last: the top label and the bottom
+  // buttons keep their height.
   f.Controls.Add(text); text.BringToFront();
   var buttons = new FlowLayoutPanel { Dock=DockStyle.Bottom, Height=60, Padding=new Padding(12) };
   var toggle = new StudioButton { Text=state.UseTreeMaterials?"Use source materials":"Use tree suggestions", AutoSize=true };
@@ -260,7 +261,7 @@ internal partial class Desk : Form {
   // return value.
   toggle.Click += (s,e) => { state.UseTreeMaterials=!state.UseTreeMaterials; changed=true; f.Close(); };
   buttons.Controls.Add(toggle); buttons.Controls.Add(new StudioButton { Text="Close", AutoSize=true, DialogResult=DialogResult.Cancel });
-  f.Controls.Add(buttons); buttons.BringToFront();
+  f.Controls.Add(buttons);
   f.ShowDialog(this); return changed;
   }
  }

@@ -37,10 +37,10 @@ internal partial class Desk : Form {
 			Action refresh = delegate
 			{
 				// Export needs all of these: the acknowledgement is ticked; the plan is ReadyExact
-				// or ReadyWithWarnings; substitutions are allowed when it has warnings; assets are
-				// available for a modded ZIP; and the chosen replacements cover exactly the
-				// texture-substitution palette indices, with none missing and none extra. With no
-				// blocked sources and no choices, the last check passes.
+				// or ReadyWithWarnings; substitutions are allowed when it has warnings; and the
+				// chosen replacements cover exactly the texture-substitution palette indices, with
+				// none missing and none extra. With no blocked sources and no choices, the last
+				// check passes.
 				export.Enabled = acknowledge.Checked && (substitutes.Checked || plan.Status != NativeExportStatus.ReadyWithWarnings) && (plan.Status == NativeExportStatus.ReadyExact || plan.Status == NativeExportStatus.ReadyWithWarnings) && new HashSet<int>(renderedTextureChoices.Keys).SetEquals(plan.BlockedSources.Where(vc => vc.Code == NativeExportCode.TextureRequiresSubstitution).Select(vc => vc.PaletteIndex));
 			};
 			substitutes.CheckedChanged += delegate { refresh(); };

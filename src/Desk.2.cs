@@ -263,7 +263,7 @@ partial class Desk : Form
   if(state.ColorSources.TryGetValue(b.Palette[id],out source))return source;
   if(state.Colors.ContainsKey(b.Palette[id]))return "Custom block color";
   if(textures.ContainsKey(id))return "Average of your imported texture";
-  if(hytaleMatches!=null&&hytaleMatches[id]!=null&&hytaleMatches[id].Block!=null)return "Installed Hytale material: "+HytaleLabel(id);
+  if(hytaleMatches!=null&&hytaleMatches[id]!=null&&hytaleMatches[id].Block!=null&&FlyView.Opacity(b.Palette[id])>=1)return "Installed Hytale material: "+HytaleLabel(id);
   MaterialSample s=MaterialColors.Resolve(b.Palette[id]);return s.Source??s.Name;
  }
  void ChooseHytaleColor()
@@ -282,7 +282,7 @@ partial class Desk : Form
    // Matches against name plus path, ignoring case. "Use" is disabled while nothing matches.
    Action populate=delegate{string term=filter.Text.Trim();list.BeginUpdate();list.Items.Clear();foreach(MaterialSample s in available)if(term.Length==0||(s.Name+" "+s.Path).IndexOf(term,StringComparison.OrdinalIgnoreCase)>=0)list.Items.Add(s);list.EndUpdate();use.Enabled=list.Items.Count>0;if(list.Items.Count>0)list.SelectedIndex=0;};
    filter.TextChanged+=delegate{populate();};
-   list.DrawItem+=delegate(object sender,DrawItemEventArgs e){e.DrawBackground();if(e.Index<0)return;MaterialSample sample=(MaterialSample)list.Items[e.Index];Color bg=(e.State&DrawItemState.Selected)!=0?Color.FromArgb(60,128,96):BackColor;using(SolidBrush b2=new SolidBrush(bg))e.Graphics.FillRectangle(b2,e.Bounds);Rectangle swatch=new Rectangle(e.Bounds.Left+10,e.Bounds.Top+6,42,17);using(SolidBrush b2=new SolidBrush(sample.Color))e.Graphics.FillRectangle(b2,swatch);using(Pen p=new Pen(Color.FromArgb(45,55,70)))e.Graphics.DrawRectangle(p,swatch);e.Graphics.DrawString(sample.Name,Font,new SolidBrush(Color.FromArgb(242,246,250)),e.Bounds.Left+62,e.Bounds.Top+3);};
+   list.DrawItem+=delegate(object sender,DrawItemEventArgs e){e.DrawBackground();if(e.Index<0)return;MaterialSample sample=(MaterialSample)list.Items[e.Index];Color bg=(e.State&DrawItemState.Selected)!=0?Color.FromArgb(60,128,96):BackColor;using(SolidBrush b2=new SolidBrush(bg))e.Graphics.FillRectangle(b2,e.Bounds);Rectangle swatch=new Rectangle(e.Bounds.Left+10,e.Bounds.Top+6,42,17);using(SolidBrush b2=new SolidBrush(sample.Color))e.Graphics.FillRectangle(b2,swatch);using(Pen p=new Pen(Color.FromArgb(45,55,70)))e.Graphics.DrawRectangle(p,swatch);using(SolidBrush b2=new SolidBrush(Color.FromArgb(242,246,250)))e.Graphics.DrawString(sample.Name,Font,b2,e.Bounds.Left+62,e.Bounds.Top+3);};
    list.SelectedIndexChanged+=delegate{MaterialSample sample=list.SelectedItem as MaterialSample;preview.BackgroundImage=sample==null?null:sample.Image;preview.BackgroundImageLayout=ImageLayout.Zoom;};
    populate();
    if(dialog.ShowDialog(this)==DialogResult.OK&&list.SelectedItem!=null)

@@ -68,8 +68,8 @@ partial class Desk : Form
                 }
                 list.EndUpdate();
                 // Otherwise the detail text is set by SelectedIndexChanged when a selection is
-                // restored.
-                if (list.Items.Count == 0) detail.Text = "No materials are uncertain enough to need a check.";
+                // restored; with nothing selected it no longer describes any item.
+                if (list.SelectedIndex < 0) detail.Text = list.Items.Count == 0 ? "No materials are uncertain enough to need a check." : "";
                 choose.Enabled = list.SelectedIndex >= 0;
             };
             list.DrawItem += delegate(object s, DrawItemEventArgs e)
@@ -84,12 +84,15 @@ partial class Desk : Form
                 using (SolidBrush fill = new SolidBrush(selected ? Color.FromArgb(30, 114, 221, 192) : StudioTheme.Card)) g.FillRectangle(fill, rect);
                 StudioTheme.DrawSurface(g, new Rectangle(rect.X + 12, rect.Y + 11, 46, 46), 1f, StudioTheme.SurfaceGreen);
                 if (item.Image != null) g.DrawImage(item.Image, rect.X + 12, rect.Y + 11, 46, 46); else DrawPlanBlock(g, new Rectangle(rect.X + 12, rect.Y + 11, 46, 46), item.Id, 1f);
-                g.FillRectangle(new SolidBrush(item.Confidence.Color), rect.X + 72, rect.Y + 13, 72, 18);
+                using (SolidBrush badge = new SolidBrush(item.Confidence.Color)) g.FillRectangle(badge, rect.X + 72, rect.Y + 13, 72, 18);
                 g.DrawString(item.Confidence.Label.ToUpperInvariant(), StudioTheme.Font(7.5f, FontStyle.Bold), Brushes.Black, rect.X + 80, rect.Y + 16);
                 g.DrawString(item.Name, StudioTheme.Font(9.5f, FontStyle.Bold), Brushes.White, rect.X + 152, rect.Y + 11);
-                g.DrawString(item.Match.ShortText, StudioTheme.Font(8f), new SolidBrush(StudioTheme.Muted), rect.X + 152, rect.Y + 31);
-                g.DrawString(item.Texture == null ? "No close texture found" : Path.GetFileNameWithoutExtension(item.Texture.RelativePath).Replace('_', ' '), StudioTheme.Font(8f), new SolidBrush(StudioTheme.Muted), rect.X + 152, rect.Y + 50);
-                if (item.Warning) g.DrawString("Uncommon blocks may browse standard terrain when Hytale lists them as heightmap blocks. Check guild and encounter layouts before building.", StudioTheme.Font(7.5f), new SolidBrush(StudioTheme.Warning), rect.X + 152, rect.Y + 66);
+                using (SolidBrush muted = new SolidBrush(StudioTheme.Muted))
+                {
+                    g.DrawString(item.Match.ShortText, StudioTheme.Font(8f), muted, rect.X + 152, rect.Y + 31);
+                    g.DrawString(item.Texture == null ? "No close texture found" : Path.GetFileNameWithoutExtension(item.Texture.RelativePath).Replace('_', ' '), StudioTheme.Font(8f), muted, rect.X + 152, rect.Y + 50);
+                }
+                if (item.Warning) using (SolidBrush warning = new SolidBrush(StudioTheme.Warning)) g.DrawString("Uncommon blocks may browse standard terrain when Hytale lists them as heightmap blocks. Check guild and encounter layouts before building.", StudioTheme.Font(7.5f), warning, rect.X + 152, rect.Y + 66);
             };
             list.SelectedIndexChanged += delegate
             {

@@ -47,6 +47,7 @@ partial class Desk : Form
     }
     void LoadPreset()
     {
+        if (b == null) return;
         using (var dialog = new OpenFileDialog { Filter = "Replacement preset|*.citadel-preset.json;*.json" })
         {
             if (dialog.ShowDialog(this) != DialogResult.OK) return;

@@ -857,7 +857,7 @@ internal static class HytaleAssets {
         if(b=="chest"&&source.Contains("type=single")) { var c=Get("Furniture_Ancient_Chest_Small"); if(c!=null&&Exportable(c)&&ExportSingleCell(c)) return new HytaleMatch{Block=c,NeedsReview=true,Reason="Single-cell native small chest replaces the larger viewer chest. Appearance, capacity and native connection behavior differ; source contents are not exported."}; }
         if(display!=null&&Exportable(display.Block)) return display;
         if(display!=null && display.Block!=null && display.Block.TreeTextureSource!=null) return new HytaleMatch{Block=display.Block.TreeTextureSource,NeedsReview=true,Reason="Native bark replaces a display-only branch; shape differs."};
-        var m=ExtraMatch(source) ?? ReviewedMatch(source);
+        var m=ExtraMatch(source) ?? ReviewedMatch("minecraft:"+b);
         if (m==null||!Exportable(m.Block)) { var semantic=SemanticMatch(b,ShapeBase(b)); if(semantic!=null) m=new HytaleMatch{Block=semantic,NeedsReview=true}; }
         return m!=null&&Exportable(m.Block)?m:display;
     }

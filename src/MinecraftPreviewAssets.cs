@@ -39,7 +39,9 @@ class MinecraftPreviewAssets : IDisposable
         if (entry == null || entry.Length > 1048576) return textures;
         using (var reader = new StreamReader(entry.Open()))
         {
-            var root = new JavaScriptSerializer().DeserializeObject(reader.ReadToEnd()) as Dictionary<string, object>;
+            Dictionary<string, object> root;
+            try { root = new JavaScriptSerializer().DeserializeObject(reader.ReadToEnd()) as Dictionary<string, object>; }
+            catch (ArgumentException) { return textures; }
             if (root == null) return textures;
             object parent;
             // The parent is read first and this model's own textures then overwrite it, so child

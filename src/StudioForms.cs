@@ -42,10 +42,11 @@ class StudioHints : ToolTip {
     /// Popup sizes the tip to word-wrapped text up to 340 px wide, plus 22x18 to match the 11 and 9
     /// px insets used when drawing.
     /// </summary>
-    public StudioHints() { InitialDelay = 900; ReshowDelay = 900; AutoPopDelay = 12000; ShowAlways = true; OwnerDraw = true; BackColor = StudioTheme.Card; ForeColor = StudioTheme.Text; Popup += new PopupEventHandler((s, e) => { string text = activeText ?? GetToolTip(e.AssociatedControl); e.ToolTipSize = TextRenderer.MeasureText(text, SystemFonts.MessageBoxFont, new Size(340, 0), TextFormatFlags.WordBreak) + new Size(22, 18); }); Draw += new DrawToolTipEventHandler((s, e) => { using (var fill = new SolidBrush(StudioTheme.Card)) e.Graphics.FillRectangle(fill, e.Bounds); using (var pen = new Pen(StudioTheme.Border)) e.Graphics.DrawRectangle(pen, 0, 0, e.Bounds.Width - 1, e.Bounds.Height - 1); TextRenderer.DrawText(e.Graphics, e.ToolTipText, SystemFonts.MessageBoxFont, new Rectangle(11, 9, e.Bounds.Width - 22, e.Bounds.Height - 18), StudioTheme.Text, TextFormatFlags.WordBreak); }); }
+    public StudioHints() { InitialDelay = 900; ReshowDelay = 900; AutoPopDelay = 12000; ShowAlways = true; OwnerDraw = true; BackColor = StudioTheme.Card; ForeColor = StudioTheme.Text; Popup += new PopupEventHandler((s, e) => { string text = activeText ?? GetToolTip(e.AssociatedControl); activeText = null; e.ToolTipSize = TextRenderer.MeasureText(text, SystemFonts.MessageBoxFont, new Size(340, 0), TextFormatFlags.WordBreak) + new Size(22, 18); }); Draw += new DrawToolTipEventHandler((s, e) => { using (var fill = new SolidBrush(StudioTheme.Card)) e.Graphics.FillRectangle(fill, e.Bounds); using (var pen = new Pen(StudioTheme.Border)) e.Graphics.DrawRectangle(pen, 0, 0, e.Bounds.Width - 1, e.Bounds.Height - 1); TextRenderer.DrawText(e.Graphics, e.ToolTipText, SystemFonts.MessageBoxFont, new Rectangle(11, 9, e.Bounds.Width - 22, e.Bounds.Height - 18), StudioTheme.Text, TextFormatFlags.WordBreak); }); }
     private string activeText;
     /// <summary>
-    /// Stored so Popup measures the text passed to Show, which GetToolTip would not return.
+    /// Stored so Popup measures the text passed to Show, which GetToolTip would not return. Popup
+    /// clears it, so later hover tips measure their own text.
     /// </summary>
     public void ShowHint(string text, Control control, int x, int y) { activeText = text; Show(text, control, x, y, 12000); }
 }

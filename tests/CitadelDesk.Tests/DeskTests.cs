@@ -164,6 +164,19 @@ public class DeskTests {
     }
 
     [Fact]
+    public void TheTreeMaterialsListEndsAboveItsButtons() {
+        string folder; var d = Opened(out folder);
+        Rectangle list = Rectangle.Empty, buttons = Rectangle.Empty;
+        var look = new Timer { Interval = 100 };
+        look.Tick += delegate {
+            Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == "Tree materials"); if (f == null) return;
+            look.Stop(); list = f.Controls.OfType<ListBox>().Single().Bounds; buttons = f.Controls.OfType<FlowLayoutPanel>().Single().Bounds; f.Close();
+        };
+        look.Start(); Call(d, "TreeOptions"); look.Dispose();
+        Assert.True(list.Bottom <= buttons.Top, list + " / " + buttons);
+    }
+
+    [Fact]
     public void ChecklistListsRemainingAndPlacedPerMaterial() {
         string folder; var d = Opened(out folder);
         Get<StudioNumber>(d, "layer").Value = 2; Get<HashSet<int>>(d, "checkedBlocks").Add(25);

@@ -48,5 +48,7 @@ public class ExportTests {
         Assert.True(plan.Ready);
         Assert.True(new HashSet<int>(choices.Keys).SetEquals(plan.BlockedSources.Select(s => s.PaletteIndex)));
         Assert.Equal(palette, b.Palette);
+        // A state's properties do not hide its reviewed export substitute.
+        Assert.Equal("Wood_Softwood_Planks_Stairs", HytaleAssets.ExportSubstitution("minecraft:oak_stairs[facing=east,half=bottom]", null).Block.Id);
     }
 }

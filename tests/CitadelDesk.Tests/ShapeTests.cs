@@ -47,4 +47,12 @@ public class ShapeTests {
         Assert.NotNull(ModelPlacement.DeadWallCoral("minecraft:dead_brain_coral_wall_fan[facing=north]"));
         Assert.Null(ModelPlacement.DeadWallCoral("minecraft:brain_coral_wall_fan"));
     }
+
+    [Fact]
+    public void UpsideDownStairsPreviewDrawsTheBaseOverTheStep() {
+        // (103,118) lies on the upper base's front face where the step's hidden top face sits
+        // behind it; (70,100) lies on that front face alone.
+        using (Bitmap art = BlockPickerArt.Source("minecraft:oak_stairs[facing=north,half=top]", null))
+            Assert.Equal(art.GetPixel(70, 100), art.GetPixel(103, 118));
+    }
 }

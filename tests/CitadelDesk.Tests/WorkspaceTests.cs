@@ -86,4 +86,16 @@ public class WorkspaceTests {
         var o = Activator.CreateInstance(typeof(Desk).GetNestedType("StartupCheck", System.Reflection.BindingFlags.NonPublic));
         Set(o, "owner", d); Set(o, "delay", timer); return o;
     }
+
+    [Fact]
+    public void AHoverTipIsSizedToItsOwnTextAfterAShownHint() {
+        using (var form = new Form()) using (var hints = new StudioHints()) {
+            var button = new Button(); form.Controls.Add(button); form.Show();
+            hints.SetToolTip(button, "Short");
+            var sizes = new System.Collections.Generic.List<Size>(); hints.Popup += (s, e) => sizes.Add(e.ToolTipSize);
+            hints.ShowHint(string.Join(" ", Enumerable.Repeat("longer", 60)), button, 0, 0);
+            hints.Show(hints.GetToolTip(button), button);
+            Assert.Equal(2, sizes.Count); Assert.True(sizes[1].Height < sizes[0].Height, sizes[0] + " / " + sizes[1]);
+        }
+    }
 }
