@@ -94,7 +94,7 @@ partial class Desk : Form
         private sealed class StartupCheck {
             public System.Windows.Forms.Timer delay;
             public Desk owner;
-            public void Tick(object ss,EventArgs ee) {
+            public void Tick(object s,EventArgs e) {
                 delay.Stop();
                 // Both the timer stop and this guard stop a late tick from touching a closed form
                 // or running during tests.
@@ -103,7 +103,7 @@ partial class Desk : Form
                 // The check runs on startup only when it is enabled and an address is configured.
                 if(owner.updatePreferences.CheckOnStartup && !string.IsNullOrEmpty(owner.updateAddress))owner.CheckUpdates(false);
             }
-            public void Closed(object ss,FormClosedEventArgs ee) {
+            public void Closed(object s,FormClosedEventArgs e) {
                 delay.Stop();
                 // The delay timer belongs to this form and is released when the form closes.
                 delay.Dispose();
@@ -381,7 +381,7 @@ partial class Desk : Form
         }
         private sealed class ImportRequest { public Dictionary<string,object>request; }
         private sealed class ImportDialog { public Form f; }
-        private sealed partial class cw {
+        private sealed class WorldChoice {
             public ImportDialog dialog;public ImportRequest request;
             public StudioComboBox world;public StudioComboBox dim;public NumericUpDown[]numbers;
             /// <summary>

@@ -282,7 +282,7 @@ internal partial class Desk : Form
             var worldBox = new StudioComboBox { Location = new Point(24, 60), Width = 360, DropDownStyle = ComboBoxStyle.DropDownList };
             worldBox.Items.AddRange(worlds);
             var dim = new StudioComboBox { Location = new Point(24, 122), Width = 360, DropDownStyle = ComboBoxStyle.DropDownList };
-            worldBox.SelectedIndexChanged += new cw { world = worldBox, dim = dim }.WorldChanged;
+            worldBox.SelectedIndexChanged += new WorldChoice { world = worldBox, dim = dim }.WorldChanged;
             // This is set after the handler is attached so the dimension list is filled for the
             // first world. The caller has already rejected an empty world list.
             worldBox.SelectedIndex = 0;
