@@ -120,7 +120,7 @@ class MaterialChip { public int Id, Need, Have; public string Name; public Image
 /// Horizontally scrolling strip of material chips. Hit rectangles and the content width come from
 /// the last paint, so clicks and scroll limits follow what was last drawn.
 /// </summary>
-class MaterialRibbon : System.Windows.Forms.Control {
+class MaterialRibbon : Control {
     public List<MaterialChip> Items = new List<MaterialChip>();
     public int Selected = -1;
     private int offset, total, hovered = -1;
@@ -134,20 +134,20 @@ class MaterialRibbon : System.Windows.Forms.Control {
     /// <summary>
     /// Each wheel event moves 220 px in the wheel's direction, whatever the delta size.
     /// </summary>
-    protected override void OnMouseWheel(System.Windows.Forms.MouseEventArgs e) { Scroll(-Math.Sign(e.Delta) * 220); base.OnMouseWheel(e); }
+    protected override void OnMouseWheel(MouseEventArgs e) { Scroll(-Math.Sign(e.Delta) * 220); base.OnMouseWheel(e); }
     /// <summary>
     /// Pick receives the chip id and whether the right button was used.
     /// </summary>
-    protected override void OnMouseDown(System.Windows.Forms.MouseEventArgs e) { base.OnMouseDown(e); foreach (var r in hit) if (r.Key.Contains(e.Location)) { Selected = r.Value; Invalidate(); if (Pick != null) Pick(r.Value, e.Button == System.Windows.Forms.MouseButtons.Right); break; } }
+    protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); foreach (var r in hit) if (r.Key.Contains(e.Location)) { Selected = r.Value; Invalidate(); if (Pick != null) Pick(r.Value, e.Button == MouseButtons.Right); break; } }
     /// <summary>
     /// A double-click calls Pick as if the chip were right-clicked.
     /// </summary>
-    protected override void OnMouseDoubleClick(System.Windows.Forms.MouseEventArgs e) { base.OnMouseDoubleClick(e); foreach (var r in hit) if (r.Key.Contains(e.Location) && Pick != null) { Pick(r.Value, true); break; } }
+    protected override void OnMouseDoubleClick(MouseEventArgs e) { base.OnMouseDoubleClick(e); foreach (var r in hit) if (r.Key.Contains(e.Location) && Pick != null) { Pick(r.Value, true); break; } }
     /// <summary>
     /// The hint is rebound only when the hovered chip changes, not on every move.
     /// </summary>
-    protected override void OnMouseMove(System.Windows.Forms.MouseEventArgs e) { base.OnMouseMove(e); int id=-1; foreach(var r in hit) if(r.Key.Contains(e.Location)){id=r.Value;break;} if(id==hovered)return; hovered=id; var chip=Items.FirstOrDefault(c=>c.Id==id); ControlHelp.Bind(this,chip==null?"Materials needed for this layer or build. Scroll to see more.":chip.Name+" · "+chip.Have.ToString("N0")+" / "+chip.Need.ToString("N0")+" collected. Right-click to mark collected, change the amount, or choose a replacement."); }
-    protected override void OnPaint(System.Windows.Forms.PaintEventArgs e) {
+    protected override void OnMouseMove(MouseEventArgs e) { base.OnMouseMove(e); int id=-1; foreach(var r in hit) if(r.Key.Contains(e.Location)){id=r.Value;break;} if(id==hovered)return; hovered=id; var chip=Items.FirstOrDefault(c=>c.Id==id); ControlHelp.Bind(this,chip==null?"Materials needed for this layer or build. Scroll to see more.":chip.Name+" · "+chip.Have.ToString("N0")+" / "+chip.Need.ToString("N0")+" collected. Right-click to mark collected, change the amount, or choose a replacement."); }
+    protected override void OnPaint(PaintEventArgs e) {
         var g = e.Graphics; g.Clear(BackColor); g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias; hit.Clear();
         int x = 8 - offset; using (var small = new Font("Segoe UI", 9, FontStyle.Bold)) {
             foreach (var chip in Items) {
@@ -175,11 +175,11 @@ class MaterialRibbon : System.Windows.Forms.Control {
 /// Maximum sits at the top. Value is never assigned inside this control, so the Changed handler
 /// must set it and repaint or the thumb stays put.
 /// </summary>
-class VerticalLayerSlider : System.Windows.Forms.Control {
+class VerticalLayerSlider : Control {
     public int Minimum, Maximum, Value;
     public Action<int> Changed;
-    public VerticalLayerSlider() { DoubleBuffered = true; Width = 48; Cursor = Cursors.Hand; TabStop = true; AccessibleName = "Vertical layer slider"; AccessibleRole = System.Windows.Forms.AccessibleRole.Slider; }
-    protected override void OnPaint(System.Windows.Forms.PaintEventArgs e) {
+    public VerticalLayerSlider() { DoubleBuffered = true; Width = 48; Cursor = Cursors.Hand; TabStop = true; AccessibleName = "Vertical layer slider"; AccessibleRole = AccessibleRole.Slider; }
+    protected override void OnPaint(PaintEventArgs e) {
         var g = e.Graphics; g.Clear(BackColor); g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         // Uses 14 px margins top and bottom. Height=228 with range 0..100 and Value 25 puts the
         // thumb at 214-200*0.25=164. Equal bounds pin the thumb to the bottom instead of dividing
@@ -197,18 +197,18 @@ class VerticalLayerSlider : System.Windows.Forms.Control {
     /// <summary>
     /// Capture keeps a drag updating after the pointer leaves the control.
     /// </summary>
-    protected override void OnMouseDown(System.Windows.Forms.MouseEventArgs e) { base.OnMouseDown(e); if (e.Button == System.Windows.Forms.MouseButtons.Left) { Focus(); Capture = true; SetY(e.Y); } }
-    protected override void OnMouseMove(System.Windows.Forms.MouseEventArgs e) { base.OnMouseMove(e); if (Capture) SetY(e.Y); }
-    protected override void OnMouseUp(System.Windows.Forms.MouseEventArgs e) { Capture = false; base.OnMouseUp(e); }
+    protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); if (e.Button == MouseButtons.Left) { Focus(); Capture = true; SetY(e.Y); } }
+    protected override void OnMouseMove(MouseEventArgs e) { base.OnMouseMove(e); if (Capture) SetY(e.Y); }
+    protected override void OnMouseUp(MouseEventArgs e) { Capture = false; base.OnMouseUp(e); }
     /// <summary>
     /// Moves one layer per wheel event, regardless of delta.
     /// </summary>
-    protected override void OnMouseWheel(System.Windows.Forms.MouseEventArgs e) { if (Changed != null) Changed(Math.Max(Minimum, Math.Min(Maximum, Value + Math.Sign(e.Delta)))); base.OnMouseWheel(e); }
+    protected override void OnMouseWheel(MouseEventArgs e) { if (Changed != null) Changed(Math.Max(Minimum, Math.Min(Maximum, Value + Math.Sign(e.Delta)))); base.OnMouseWheel(e); }
     /// <summary>
     /// Without this, Up and Down go to focus navigation and OnKeyDown never sees them.
     /// </summary>
-    protected override bool IsInputKey(System.Windows.Forms.Keys key) { return key == System.Windows.Forms.Keys.Up || key == System.Windows.Forms.Keys.Down || base.IsInputKey(key); }
-    protected override void OnKeyDown(System.Windows.Forms.KeyEventArgs e) { if (Changed != null && e.KeyCode == System.Windows.Forms.Keys.Up) Changed(Math.Min(Maximum, Value + 1)); if (Changed != null && e.KeyCode == System.Windows.Forms.Keys.Down) Changed(Math.Max(Minimum, Value - 1)); base.OnKeyDown(e); }
+    protected override bool IsInputKey(Keys key) { return key == Keys.Up || key == Keys.Down || base.IsInputKey(key); }
+    protected override void OnKeyDown(KeyEventArgs e) { if (Changed != null && e.KeyCode == Keys.Up) Changed(Math.Min(Maximum, Value + 1)); if (Changed != null && e.KeyCode == Keys.Down) Changed(Math.Max(Minimum, Value - 1)); base.OnKeyDown(e); }
 }
 class ImportedBuildMetadata { public string Name; public string[] Palette, Warnings; public int[] Origin; }
 

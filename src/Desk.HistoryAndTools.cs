@@ -22,7 +22,7 @@ partial class Desk : Form {
         // The posed Hytale image is used only when no user texture and no default colour override
         // it. It turns with the view rotation alone.
         if (visual != null && visual.Posed && visual.Plan != null && !defaultColor && !textures.ContainsKey(id)) {
-            System.Drawing.Drawing2D.GraphicsState s = g.Save();
+            GraphicsState s = g.Save();
             // Preserve the original Hytale painted footprint and orientation.
             g.TranslateTransform(rect.X + rect.Width / 2, rect.Y + rect.Height / 2);
             g.RotateTransform(rotation * 90);
@@ -54,7 +54,7 @@ partial class Desk : Form {
             // the middle 40% of the cell instead.
             if (!webbedLog) using (SolidBrush fill = new SolidBrush(Color.FromArgb((int)(255 * opacity), color))) g.FillRectangle(fill, rect);
             if (texture != null && !defaultColor) {
-                System.Drawing.Drawing2D.GraphicsState s = g.Save();
+                GraphicsState s = g.Save();
                 g.TranslateTransform(rect.X + rect.Width / 2, rect.Y + rect.Height / 2);
                 // Seen from above, a modelled block also turns with its placement rotation.
                 g.RotateTransform((rotation + (webbedLog && placement != null ? Math.Max(0, placement[id].Direction) : 0)) * 90);
@@ -341,7 +341,7 @@ partial class Desk : Form {
     void PlacementChecklist() {
         if (b == null) return;
         using (Form form = ToolDialog("Current layer · placement checklist", 700, 520)) {
-            var list = new System.Windows.Forms.ListView { Dock = DockStyle.Fill, View = System.Windows.Forms.View.Details, FullRowSelect = true, BackColor = StudioTheme.Card, ForeColor = StudioTheme.Text }; list.Columns.Add("Material", 350); list.Columns.Add("Remaining", 100); list.Columns.Add("Placed", 100);
+            var list = new ListView { Dock = DockStyle.Fill, View = System.Windows.Forms.View.Details, FullRowSelect = true, BackColor = StudioTheme.Card, ForeColor = StudioTheme.Text }; list.Columns.Add("Material", 350); list.Columns.Add("Remaining", 100); list.Columns.Add("Placed", 100);
             var summary = new LayerSummary { dialog = new LayerDialog { form = form }, list = list, owner = this }; summary.refresh = summary.Populate;
             list.BorderStyle = BorderStyle.None; list.Resize += summary.ResizeColumns; list.OwnerDraw = true;
             list.DrawColumnHeader += (s, e) => { using (SolidBrush back = new SolidBrush(StudioTheme.Card)) e.Graphics.FillRectangle(back, e.Bounds); TextRenderer.DrawText(e.Graphics, e.Header.Text, Font, e.Bounds, StudioTheme.Muted, TextFormatFlags.VerticalCenter); };

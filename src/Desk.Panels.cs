@@ -233,7 +233,7 @@ partial class Desk {
         firstUseOpen=new StudioButton{Text="Open a build",Primary=true,Bounds=new Rectangle(28,178,198,42),AccessibleName="Open a build"};
         firstUseTextures=new StudioButton{Text="Connect Hytale textures",Bounds=new Rectangle(236,178,251,42),AccessibleName="Connect Hytale textures"};
         firstUseGuide=new StudioButton{Text="Quick guide",Bounds=new Rectangle(497,178,145,42),AccessibleName="Quick guide"};
-        firstUseOpen.Click+=delegate{Guard((Action)Open);};
+        firstUseOpen.Click+=delegate{Guard(Open);};
         firstUseTextures.Click+=delegate{Guard(delegate{ConnectHytaleAssets();});};
         firstUseGuide.Click+=delegate{ShowQuickGuide();};
         Hint(firstUseOpen,"Choose a Java or Bedrock schematic, a Hytale prefab, a world archive, or a Citadel project. You can also drag a file into this window.");
@@ -314,7 +314,7 @@ partial class Desk {
         var manual=new StudioButton{Text="Full guide",AutoSize=true};
         var done=new StudioButton{Text="Got it",AutoSize=true,DialogResult=DialogResult.Cancel};
         // The guide closes before the open flow starts.
-        open.Click+=delegate{guide.Close();Guard((Action)Open);};
+        open.Click+=delegate{guide.Close();Guard(Open);};
         textures.Click+=delegate{guide.Close();Guard(delegate{ConnectHytaleAssets();});};
         manual.Click+=delegate{Help();};
         done.Click+=delegate{guide.Close();};

@@ -259,7 +259,7 @@ partial class Desk : Form
         Hint(canvasLayer,"Current layer number. Layer 1 is Y=0 in the imported build. Click to jump to another layer.");
         // The typed layer is clamped to the layer control's range, and input that is not a number
         // is ignored.
-        Hint(verticalLayer,"Drag to choose a layer. Scroll to step one layer at a time.");canvasLayer.Cursor=Cursors.Hand;canvasLayer.Click+=(s,e)=>{if(b==null)return;string answer=Prompt("Jump to layer (1–"+b.H+")",(Y+1).ToString());int value;if(int.TryParse(answer,out value))layer.Value=Math.Max(layer.Minimum,Math.Min(layer.Maximum,(decimal)value));};
+        Hint(verticalLayer,"Drag to choose a layer. Scroll to step one layer at a time.");canvasLayer.Cursor=Cursors.Hand;canvasLayer.Click+=(s,e)=>{if(b==null)return;string answer=Prompt("Jump to layer (1–"+b.H+")",(Y+1).ToString());int value;if(int.TryParse(answer,out value))layer.Value=Math.Max(layer.Minimum,Math.Min(layer.Maximum,value));};
 
         var bottom = new Panel { Dock=DockStyle.Fill, Height=110, BackColor=StudioTheme.Card };
         var summary = new Panel { Dock=DockStyle.Top, Height=43 };

@@ -38,9 +38,9 @@ internal class BuildSection {
     public string Name = "Section";
     public int X0, Y0, Z0, X1, Y1, Z1;
     /// <summary>Extents on each axis; bounds are inclusive, so X0 = X1 is one block wide. Not saved.</summary>
-    [System.Web.Script.Serialization.ScriptIgnore] public int Width { get { return X1 - X0 + 1; } }
-    [System.Web.Script.Serialization.ScriptIgnore] public int Height { get { return Y1 - Y0 + 1; } }
-    [System.Web.Script.Serialization.ScriptIgnore] public int Depth { get { return Z1 - Z0 + 1; } }
+    [ScriptIgnore] public int Width { get { return X1 - X0 + 1; } }
+    [ScriptIgnore] public int Height { get { return Y1 - Y0 + 1; } }
+    [ScriptIgnore] public int Depth { get { return Z1 - Z0 + 1; } }
     /// <summary>
     /// Bounds are inclusive on every axis.
     /// </summary>
