@@ -26,7 +26,7 @@ internal partial class Desk : Form
         header.Controls.Add(title);
         var brand = new PictureBox { Image = BrandImage(), SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(42, 42), Location = new Point(25, 19) };
         header.Controls.Add(brand);
-        header.Controls.Add(new Label { Text = "Hytale building studio  ·  v1.5.2", Font = new Font("Segoe UI Variable Text", 8.0f), ForeColor = StudioTheme.Muted, AutoSize = true, Location = new Point(83, 49) });
+        header.Controls.Add(new Label { Text = "Hytale building studio  ·  v" + AppRelease.Version, Font = new Font("Segoe UI Variable Text", 8.0f), ForeColor = StudioTheme.Muted, AutoSize = true, Location = new Point(83, 49) });
         var actions = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 354, Padding = new Padding(0, 6, 0, 0) };
         // The cast through object compiles whatever type Add is declared to return. It throws at
         // run time if the control is not a StudioButton.

@@ -230,7 +230,7 @@ partial class Desk : Form
             dialog.Text = "Citadel Desk updates"; dialog.ClientSize = new Size(630, 460); dialog.MinimumSize = new Size(646, 499); dialog.StartPosition = FormStartPosition.CenterParent;
             dialog.BackColor = StudioTheme.Background; dialog.ForeColor = StudioTheme.Text; dialog.Font = Font;
             Panel body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(22) };
-            Label title = new Label { Dock = DockStyle.Top, Height = 44, Font = new Font(Font.FontFamily, 19, FontStyle.Bold), Text = availableRelease == null ? "Citadel Desk 1.5.2" : "Version " + availableRelease.version + " is available" };
+            Label title = new Label { Dock = DockStyle.Top, Height = 44, Font = new Font(Font.FontFamily, 19, FontStyle.Bold), Text = availableRelease == null ? "Citadel Desk " + AppRelease.Version : "Version " + availableRelease.version + " is available" };
             Label state = new Label { Dock = DockStyle.Top, Height = 60, ForeColor = StudioTheme.Muted, Text = string.IsNullOrEmpty(updateAddress) ? (updateMessage.Length > 0 ? updateMessage : "Updates haven’t been connected for this release. Check the page where you downloaded the app.") : updateMessage.Length > 0 ? updateMessage : "Installed version: 1.5.2" };
             // Line endings are collapsed to \n first, then expanded. A multiline TextBox needs
             // \r\n, and this avoids producing \r\r\n.

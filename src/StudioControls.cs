@@ -164,9 +164,8 @@ internal static class ReleaseCheck {
         return info;
     }
     public static bool Newer(ReleaseInfo info) {
-        // Compared with the running release; keep this in step with the version in the user agent
-        // string in Fetch.
-        return Number(info.version) > Number("1.5.2");
+        // Compared with the running release.
+        return Number(info.version) > Number(AppRelease.Version);
     }
     /// <summary>The release at the address when it is newer than this one, else null.</summary>
     public static ReleaseInfo Check(string address) { ReleaseInfo found = Fetch(address); return Newer(found) ? found : null; }
@@ -191,7 +190,7 @@ internal static class ReleaseCheck {
             request.AllowAutoRedirect = false;
             request.Timeout = 8000;
             request.ReadWriteTimeout = 8000;
-            request.UserAgent = "CitadelDesk/1.5.2";
+            request.UserAgent = "CitadelDesk/" + AppRelease.Version;
             request.Accept = "application/json";
             request.Credentials = null;
             request.UseDefaultCredentials = false;
