@@ -64,7 +64,7 @@ internal class MatchConfidence {
     public string Detail;
     public Color Color;
     public int Priority;
-    private static readonly Color Warning = Color.FromArgb(241, 147, 126);
+    private static readonly Color Warning = StudioTheme.Warning;
     private static readonly Color Caution = Color.FromArgb(241, 194, 116);
     public static MatchConfidence Assess(string source, HytaleMatch match) {
         if (FlyView.Opacity(source) == 0f)

@@ -61,7 +61,7 @@ class StudioMenuRenderer : ToolStripProfessionalRenderer {
     /// <summary>
     /// Only selected, enabled items get a highlight; others keep the strip background.
     /// </summary>
-    protected override void OnRenderMenuItemBackground(ToolStripItemRenderEventArgs e) { if (!e.Item.Selected || !e.Item.Enabled) return; e.Graphics.SmoothingMode = SmoothingMode.AntiAlias; using (var p = StudioTheme.Round(new RectangleF(4, 1, e.Item.Width - 8, e.Item.Height - 2), 6)) using (var b = new SolidBrush(Color.FromArgb(39, 65, 67))) e.Graphics.FillPath(b, p); }
+    protected override void OnRenderMenuItemBackground(ToolStripItemRenderEventArgs e) { if (!e.Item.Selected || !e.Item.Enabled) return; e.Graphics.SmoothingMode = SmoothingMode.AntiAlias; using (var p = StudioTheme.Round(new RectangleF(4, 1, e.Item.Width - 8, e.Item.Height - 2), 6)) using (var b = new SolidBrush(StudioTheme.Hover)) e.Graphics.FillPath(b, p); }
     protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e) { e.TextColor = e.Item.Enabled ? StudioTheme.Text : StudioTheme.Muted; base.OnRenderItemText(e); }
     protected override void OnRenderArrow(ToolStripArrowRenderEventArgs e) { e.ArrowColor = StudioTheme.Muted; base.OnRenderArrow(e); }
     protected override void OnRenderSeparator(ToolStripSeparatorRenderEventArgs e) { using (var pen = new Pen(StudioTheme.Border)) e.Graphics.DrawLine(pen, 14, e.Item.Height / 2, e.Item.Width - 14, e.Item.Height / 2); }

@@ -9,6 +9,6 @@ class View:Panel{
  protected override CreateParams CreateParams{get{var p=base.CreateParams;
  // Keeps this panel's painting out of its child windows' areas.
  p.Style|=0x2000000;return p;}}// WS_CLIPCHILDREN
- public View(){DoubleBuffered=true;ResizeRedraw=true;BackColor=Color.FromArgb(19,27,37);}
+ public View(){DoubleBuffered=true;ResizeRedraw=true;BackColor=StudioTheme.Canvas;}
  protected override void OnPaint(PaintEventArgs e){base.OnPaint(e);if(Draw!=null)Draw(e.Graphics,ClientSize);}
 }
