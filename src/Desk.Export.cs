@@ -88,7 +88,7 @@ internal partial class Desk : Form {
 	}
 
 	void saveWarningShown(object sender, EventArgs e) { KeepSaveWarningVisible(); }
-	void normalButton_Click(object sender, EventArgs e) {
+	void layerChanged(object sender, EventArgs e) {
 		if (refreshing || b == null) return;
 		ResetMeasurement();
 		state.Layer = Y; slider.Value = Y;
@@ -97,7 +97,7 @@ internal partial class Desk : Form {
 	/// <summary>
 	/// The layer control counts from 1 and the slider from 0, so slider 0 shows layer 1.
 	/// </summary>
-	void slider_Scroll(object sender, EventArgs e) { if (!refreshing && b != null) layer.Value = slider.Value + 1; }
+	void sliderChanged(object sender, EventArgs e) { if (!refreshing && b != null) layer.Value = slider.Value + 1; }
 	void modeChanged(object sender, EventArgs e) { SwitchRememberedView(); }
 	void ViewChanged(object sender, EventArgs e) { view.Invalidate(); SaveSession(); }
 	void reviewFilterChanged(object sender, EventArgs e) { view.Invalidate(); SaveSession(); }
