@@ -1,6 +1,3 @@
-using System;
-using System.IO.Compression;
-using System.Windows.Forms;
 /// <summary>
 /// A const is copied into callers at compile time, so dependents must be rebuilt after a change.
 /// </summary>

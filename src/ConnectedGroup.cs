@@ -1,15 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.IO.Compression;
 using System.Linq;
 using System.Threading;
-using System.Collections.Concurrent;
-using System.Windows.Forms;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.RegularExpressions;
-using System.Web.Script.Serialization;
 
 /// <summary>
 /// Blocks of one type joined through shared faces within a single layer. <see cref="Cells"/> holds

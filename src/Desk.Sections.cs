@@ -1,4 +1,4 @@
-using System; using System.Diagnostics; using System.Collections.Generic; using System.IO; using System.Web.Script.Serialization; using System.Windows.Forms; using System.Drawing; using System.Drawing.Drawing2D; using System.Globalization; using System.Linq;
+using System; using System.Collections.Generic; using System.IO; using System.Windows.Forms; using System.Drawing; using System.Drawing.Drawing2D; using System.Linq;
 
 internal partial class Desk : Form
 {

@@ -5,7 +5,6 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using System.IO;
 using System.Linq;
-using System.IO.Compression;
 
 partial class Desk : Form {
  public void RestoreStartup(string explicitPath){

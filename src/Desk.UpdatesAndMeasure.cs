@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.Linq;
 using System.Windows.Forms;
 using System.Diagnostics;
-using System.Web.Script.Serialization;
-using System.Text;
 using System.Threading.Tasks;
 
 partial class Desk : Form

@@ -1,7 +1,5 @@
 using System;
-using System.IO.Compression;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
 /// <summary>
 /// These are P/Invoke bindings for GDI, WGL and fixed-function OpenGL. Every gl* call needs a
 /// context that is current on the calling thread.

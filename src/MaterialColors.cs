@@ -1,9 +1,7 @@
-using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.Linq;
 
 /// <summary>A named display colour and where it came from; Path and Image are set for sampled textures.</summary>
 class MaterialSample { public string Name, Path, Source; public Color Color; public Image Image; }

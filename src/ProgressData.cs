@@ -1,4 +1,4 @@
-using System;using System.Collections.Generic;
+using System.Collections.Generic;
 /// <summary>
 /// Per-build progress. Collections start empty, Layer at zero and UseTreeMaterials on, so a new
 /// instance needs no null checks.

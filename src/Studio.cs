@@ -1,12 +1,8 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.Windows.Forms;
-using System.Drawing.Imaging;using System.Runtime.InteropServices;using System.Text;using System.Threading.Tasks;
-using System.IO;using System.Media;using System.IO.Compression;using System.Web.Script.Serialization;using System.Diagnostics;
-using System.Security.Cryptography;
-
+using System.Runtime.InteropServices;
 /// <summary>Plain-language in-context help for actions without bespoke copy.</summary>
 internal static class StudioDescriptions {
     /// <summary>
