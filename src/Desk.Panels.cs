@@ -6,7 +6,7 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using System.Linq;
 
-// Focused build tools: tool panel, selection, progress, navigation, markers and camera views.
+// Tool panel, side panels and their tabs, first-use card, quick guide and access bar.
 partial class Desk {
     void ShowToolbox() {
         var choices=new List<ToolChoice>();

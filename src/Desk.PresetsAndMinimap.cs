@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-// Main desk window: build selection table, 2D view, and progress controls.
+// Find next material, replacement presets and previews, cutaway, minimap and canvas layout.
 partial class Desk : Form
 {
     void FindNextMaterial()
